@@ -1,0 +1,8 @@
+namespace DaltaRen.Client.Bootstrapping
+{
+    internal enum DrmFileType
+    {
+        LicenseFile,
+        EvaluationFile
+    }
+}

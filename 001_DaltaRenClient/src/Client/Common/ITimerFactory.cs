@@ -1,0 +1,7 @@
+namespace DaltaRen.Client.Common
+{
+    internal interface ITimerFactory
+    {
+        ITimer CreateTimer(double interval);
+    }
+}

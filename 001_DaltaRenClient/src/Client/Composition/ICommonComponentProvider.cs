@@ -1,0 +1,40 @@
+using DaltaRen.Client.Contract.Integration;
+using DaltaRen.Client.Device.Synchronization;
+using DaltaRen.Client.FileLock;
+using DaltaRen.Client.LicenseManagement;
+using DaltaRen.Client.LicenseManagement.Validation;
+using DaltaRen.Contract.Logging;
+using DaltaRen.Shared.Infrastructure.License;
+using DaltaRen.Shared.Infrastructure.Xml;
+using DaltaRen.Client.Cryptography;
+
+
+namespace DaltaRen.Client.Composition
+{
+    internal interface ICommonComponentProvider
+    {
+        IEnvironment Environment { get; }
+        
+        ILoggerFactory LoggerFactory { get; }
+        
+        IDrmFileLocker DrmFileLocker { get; }
+        
+        ILicenseFormatter LicenseFormatter { get; }
+        
+        ILicenseHelper LicenseHelper { get; }
+        
+        IPersistenceLicenseCreator PersistenceLicenseCreator { get; }
+        
+        ILicenseModelCreator LicenseModelCreator { get; }
+        
+        IDeviceDataEncryptor DeviceDataEncryptor { get; }
+        
+        ILicenseValidator LicenseValidator { get; }
+        
+        IXmlSerializer XmlSerializer { get; }
+        
+        IDeviceStorageExistenceChecker DeviceStorageExistenceChecker { get; }
+        
+        IMaximumLicenseAssignmentChecker MaximumLicenseAssignmentChecker { get; }
+    }
+}

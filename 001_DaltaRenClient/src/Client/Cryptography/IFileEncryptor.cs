@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+
+namespace DaltaRen.Client.Cryptography
+{
+    internal interface IFileEncryptor
+    {
+        string DecryptData(string fileName);
+
+        string[] DecryptLineEncryptedData(string fileName);
+
+        void EncryptData(string fileName, string data);
+
+        void EncryptDataByLine(IEnumerable<string> data, string fileName);
+    }
+}

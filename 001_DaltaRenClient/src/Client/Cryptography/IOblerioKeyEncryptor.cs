@@ -1,0 +1,24 @@
+using System.IO;
+
+
+namespace DaltaRen.Client.Cryptography
+{
+    internal interface IOblerioKeyEncryptor
+    {
+        string EncryptAndConvertToBase64String(string value);
+
+
+        byte[] EncryptString(string value);
+
+        void EncryptString(string value, Stream stream);
+        
+
+
+        string DecryptFromBase64String(string salt);
+
+
+        string DecryptToString(byte[] encryptedSalt);
+
+        string DecryptToString(Stream stream);
+    }
+}

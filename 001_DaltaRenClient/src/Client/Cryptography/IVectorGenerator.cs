@@ -1,0 +1,7 @@
+namespace DaltaRen.Client.Cryptography
+{
+    internal interface IVectorGenerator
+    {
+        byte[] GenerateIV();
+    }
+}

@@ -1,0 +1,9 @@
+namespace DaltaRen.Client.Device.Licensing.Workflows
+{
+    internal enum AssignmentType
+    {
+        AutoAssign,
+        ManualAssign,
+        UploadAssign
+    }
+}

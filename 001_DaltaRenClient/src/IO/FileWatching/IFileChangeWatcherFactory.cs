@@ -1,0 +1,7 @@
+namespace DaltaRen.Client.IO.FileWatching
+{
+    internal interface IFileChangeWatcherFactory
+    {
+        IFileChangeWatcher WatchFile(string fileName);
+    }
+}

@@ -1,0 +1,9 @@
+using DaltaRen.Shared.Infrastructure.ServiceContract;
+
+namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
+{
+    internal interface ILicenseServiceCreator
+    {
+        ILicenseService CreateLicenseService();
+    }
+}

@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+using DaltaRen.Client.Contract.Integration;
+
+namespace DaltaRen.Client.LicenseManagement.Engineering.Licensing
+{
+    internal interface IProductLicensingHandlerFactory
+    {
+        Task<IProductLicensingHandler> CreateProductLicensingHandlerInstanceAsync(string engineeringProductName);
+
+        Task<IProductLicensingHandler> CreateAddonLicensingHandlerInstanceAsync(
+            IAddonLicenseRequirement addonLicenseRequirement);
+    }
+}

@@ -1,0 +1,7 @@
+namespace DaltaRen.Client.LicenseManagement.Repository
+{
+    internal interface ILicenseRepositoryTransactionFactory
+    {
+        LicenseRepositoryTransaction CreateTransaction();
+    }
+}

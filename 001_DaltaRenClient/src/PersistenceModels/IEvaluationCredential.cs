@@ -1,0 +1,9 @@
+using System;
+
+namespace DaltaRen.Client.PersistenceModels
+{
+    public interface IEvaluationCredential
+    {
+        Guid Credential { get; set; }
+    }
+}

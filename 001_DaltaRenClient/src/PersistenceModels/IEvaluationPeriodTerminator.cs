@@ -1,0 +1,7 @@
+namespace DaltaRen.Client.PersistenceModels
+{
+    public interface IEvaluationPeriodTerminator
+    {
+        void TerminateEvaluationPeriod();
+    }
+}

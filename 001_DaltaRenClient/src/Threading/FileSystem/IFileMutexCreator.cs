@@ -1,0 +1,15 @@
+using System.Threading.Tasks;
+
+namespace DaltaRen.Client.Threading.FileSystem
+{
+    internal interface IFileMutexCreator
+    {
+        Task<IFileMutexHandle> AcquireAccessAsync(
+            string fileName,
+            int timeoutMilliseconds);
+
+        IFileMutexHandle AcquireAccess(
+            string fileName,
+            int timeoutMilliseconds);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace DaltaRen.Client.Threading.FileSystem
+{
+    internal interface IFileMutexHandle : IDisposable
+    {
+        string FileName { get; }
+
+        void Dispose();
+    }
+}

@@ -1,0 +1,7 @@
+namespace DaltaRen.Client.Threading
+{
+    internal interface IMutexCreator
+    {
+        IMutex CreateMutex(string mutexName, bool initiallyOwned);
+    }
+}

@@ -1,0 +1,8 @@
+namespace DaltaRen.Client.Contract.Integration.Device
+{
+    public enum LicenseAssignmentConflictResolveResult
+    {
+        Continue,
+        Abort
+    }
+}

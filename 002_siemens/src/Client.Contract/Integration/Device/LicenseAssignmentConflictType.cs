@@ -1,0 +1,9 @@
+namespace DaltaRen.Client.Contract.Integration.Device
+{
+    public enum LicenseAssignmentConflictType
+    {
+        LicenseUsed,
+        LicenseBlocked,
+        LicenseNotExist
+    }
+}

@@ -1,0 +1,11 @@
+namespace DaltaRen.Client.Contract.LicenseManagement
+{
+    public interface IAddLicenseErrorDetail
+    {
+        string LicenseKey { get; }
+
+        string CustomerName { get; }
+
+        AddLicenseError Error { get; }
+    }
+}

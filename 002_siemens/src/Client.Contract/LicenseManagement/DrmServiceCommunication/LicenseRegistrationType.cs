@@ -1,0 +1,8 @@
+namespace DaltaRen.Client.Contract.LicenseManagement
+{
+    public enum LicenseRegistrationType
+    {
+        Personal = 0,
+        Anonymous = 1
+    }
+}

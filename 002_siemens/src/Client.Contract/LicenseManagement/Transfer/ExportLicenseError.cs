@@ -1,0 +1,14 @@
+namespace DaltaRen.Client.Contract.LicenseManagement.Transfer
+{
+    public enum ExportLicenseError
+    {
+        None,
+        ContactOnlineServiceNotAllowed,
+        ObtainFileLockFailed,
+        LicenseNotFound,
+        InUseTimeLimitedLicense,
+        NonTransferableLicense,
+        InUseRuntimeLicense,
+        SynchronizeStatusFailed
+    }
+}

@@ -1,0 +1,7 @@
+namespace DaltaRen.Client.Contract.Integration
+{    
+    public interface IAddonLicenseRequirementsInfo
+    {
+        IAddonLicenseRequirement[] AddonLicenseRequirements { get; }
+    }
+}
