@@ -12,6 +12,7 @@ namespace Oblerio.FirmwareUpdate.Series750.Interfaces
         Unconfirmed = 7,
         Confirmed = 8,
         Finished = 9,
-        NotAvailable = 10
+        NotAvailable = 10,
+        Confirmable = 11
     }
 }
