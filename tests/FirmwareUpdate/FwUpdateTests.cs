@@ -10,25 +10,6 @@ namespace Security.Tests.FirmwareUpdate
 {
     public class FwUpdateTests
     {
-        /// <summary>A controller that answers each command through the given function.</summary>
-        private class ScriptedController : IController
-        {
-            private readonly Func<string, string> _answer;
-            public readonly List<string> Commands = new List<string>();
-
-            public ScriptedController(Func<string, string> answer) { _answer = answer; }
-
-            public IDisposable UseConnection() => new MemoryStream();
-
-            public string ExecuteSecureShellCommand(string command, TimeSpan timeout)
-            {
-                Commands.Add(command);
-                return _answer(command);
-            }
-
-            public bool UploadFile(Stream source, string targetpath, CancellationToken cancellationToken) => false;
-        }
-
         private static FwUpdate Create(IController controller) =>
             new FwUpdate(controller, CancellationToken.None, TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(10));
 
@@ -52,6 +33,29 @@ namespace Security.Tests.FirmwareUpdate
             var status = Create(new ScriptedController(_ => "\n94\n")).QueryStatus();
 
             Assert.Equal(ConfigToolError.FirmwareUpdateInProgress, status.Error);
+        }
+
+        [Fact]
+        public void Single_commands_drive_the_controller_and_are_logged()
+        {
+            var fwUpdate = Create(Firmware.NewController(60000));
+
+            Assert.Equal(ConfigToolError.NoError, fwUpdate.Activate(false));
+            Assert.Equal(ConfigToolError.RepeatedActivation, fwUpdate.Activate(false));
+            Assert.Equal(ConfigToolError.InvalidClean, fwUpdate.Clear());
+            Assert.Equal(ConfigToolError.NoError, fwUpdate.Cancel());
+            Assert.Equal(FirmwareUpdateDeviceState.Inactive, fwUpdate.QueryStatus().Status);
+            Assert.Equal(ConfigToolError.InvalidCancel, fwUpdate.Cancel());
+            Assert.Equal(ConfigToolError.NoError, fwUpdate.Log(1, out var entries));
+            Assert.EndsWith("init -> inactive", Assert.Single(entries));
+        }
+
+        [Fact]
+        public void A_missing_tool_is_reported_as_not_supported()
+        {
+            var status = Create(new ScriptedController(command => command.StartsWith("stat") ? "\n1\n" : "command not found\n1\n")).QueryStatus();
+
+            Assert.Equal(ConfigToolError.FirmwareUpdateNotSupported, status.Error);
         }
     }
 }
