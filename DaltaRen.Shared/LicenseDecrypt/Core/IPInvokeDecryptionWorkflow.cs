@@ -1,0 +1,6 @@
+namespace DaltaRen.Shared.LicenseDecrypt.Core
+{
+    public interface IPInvokeDecryptionWorkflow : ICoreDecryptionWorkflow
+    {
+    }
+}
