@@ -4,6 +4,7 @@ using System.Linq;
 using DaltaRen.Client.Contract;
 using DaltaRen.Client.Cryptography.FNV1a;
 using DaltaRen.Shared.Infrastructure.License;
+using ILicenseFormatter = DaltaRen.Client.Contract.LicenseManagement.ILicenseFormatter;
 
 namespace DaltaRen.Client.Cryptography
 {

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using ClientContract = DaltaRen.Client.Contract.LicenseManagement;
 using DaltaRen.Client.LicenseManagement.Repository;
 using DaltaRen.Shared.Infrastructure.License;
+using ILicenseHelper = DaltaRen.Client.Contract.LicenseManagement.ILicenseHelper;
 using System.Collections.Generic;
 using DaltaRen.Client.FileLock;
 using DaltaRen.Client.Contract;

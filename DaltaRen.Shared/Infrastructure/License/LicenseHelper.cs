@@ -63,6 +63,16 @@ namespace DaltaRen.Shared.Infrastructure.License
         /// <summary>
         /// Now (UTC) plus the valid time of a time-limited article; <see cref="DateTime.MinValue"/> (not set) for any other article.
         /// </summary>
+        /// <summary>
+        /// A licence whose article has a multiplicity code above 1 may be used that many times.
+        /// </summary>
+        public static bool CanLicenseUsedMultipleTimes(string articleNumber) => LicenseArticleMetaData.Parse(articleNumber).MultiplicityCode > 1;
+
+        /// <summary>
+        /// An engineering licence, plain or OEM, of software that runs on the engineering PC.
+        /// </summary>
+        public static bool IsEngineeringPcSoftwareLicense(string articleNumber) => IsEngineeringLicense(articleNumber) || IsEngineeringOemLicense(articleNumber);
+
         public static DateTime GetExpirationDate(string articleNumber)
         {
             var validTime = LicenseArticleMetaData.Parse(articleNumber).ValidTime;

@@ -5,16 +5,20 @@ namespace DaltaRen.Shared.Infrastructure.License
     /// </summary>
     /// <remarks>
     /// The client converts it to and from DaltaRen.Client.Contract.LicenseManagement.LicenseStatus by numeric cast,
-    /// so a name both enums have has the same number in both (0-12). The other names start at 13.
+    /// so a name both enums have has the same number in both.
     /// </remarks>
     public enum LicenseStatus
     {
         Unknown = 0,
+        Created = 1,
+        Free = 2,
         Assigned = 3,
         Bound = 4,
         Activated = 5,
         Revoked = 7,
         Blocked = 8,
+        PreparedForUnbinding = 10,
+        Reset = 11,
         Expired = 12,
 
         New = 13,
@@ -57,6 +61,21 @@ namespace DaltaRen.Shared.Infrastructure.License
         NON_TRANSFERABLE_ASSIGNED = 50,
         READY_FOR_UPLOAD = 51,
         SOFT_HARDWARE_UNSYNCHRONIZED = 52,
-        BLACKLISTED = 53
+        BLACKLISTED = 53,
+        ActivatedOnline = 54,
+        ActivatedOnlineForBoard = 55,
+        Active = 56,
+        Disabled = 57,
+        Invalidated = 58,
+        LicenseNotGenerated = 59,
+        Locked = 60,
+        Manipulated = 61,
+        NotActivated = 62,
+        Outdated = 63,
+        Reactivated = 64,
+        Suspended = 65,
+        Unbindable = 66,
+        UnbindableValid = 67,
+        UsageRightsExpired = 68
     }
 }

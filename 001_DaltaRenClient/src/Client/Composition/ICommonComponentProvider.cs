@@ -5,6 +5,8 @@ using DaltaRen.Client.LicenseManagement;
 using DaltaRen.Client.LicenseManagement.Validation;
 using DaltaRen.Contract.Logging;
 using DaltaRen.Shared.Infrastructure.License;
+using ILicenseFormatter = DaltaRen.Client.Contract.LicenseManagement.ILicenseFormatter;
+using ILicenseHelper = DaltaRen.Client.Contract.LicenseManagement.ILicenseHelper;
 using DaltaRen.Shared.Infrastructure.Xml;
 using DaltaRen.Client.Cryptography;
 

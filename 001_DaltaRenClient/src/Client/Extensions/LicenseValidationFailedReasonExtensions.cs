@@ -18,14 +18,6 @@ namespace DaltaRen.Client.Extensions
             {
                 case LicenseValidationFailedReason.UnknownError:
                     return AddLicenseError.UnknownError;
-                case LicenseValidationFailedReason.Successful:
-                case LicenseValidationFailedReason.PublicKeyRevoked:
-                case LicenseValidationFailedReason.NoMatchingProductFound:
-                case LicenseValidationFailedReason.LicenseExpired:
-                case LicenseValidationFailedReason.LicenseIntegrityCheckFailed:
-                case LicenseValidationFailedReason.LicenseIsNotYetValid:
-                case LicenseValidationFailedReason.UnknownPublicKey:
-                case LicenseValidationFailedReason.LicenseIsRevoked:
                 default:
                     return (AddLicenseError)((int)licenseValidationFailedReason);
             }

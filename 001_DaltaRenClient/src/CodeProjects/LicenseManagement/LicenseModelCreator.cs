@@ -3,11 +3,12 @@ using System.ComponentModel.Composition;
 using DaltaRen.Client.LicenseManagement.Validation;
 using ClientContract = DaltaRen.Client.Contract.LicenseManagement;
 using DaltaRen.Shared.Infrastructure.License;
+using ILicenseFormatter = DaltaRen.Client.Contract.LicenseManagement.ILicenseFormatter;
+using ILicenseHelper = DaltaRen.Client.Contract.LicenseManagement.ILicenseHelper;
 using DaltaRen.Client.ContractModels;
 using DaltaRen.Shared.Infrastructure.LicenseCrypto;
 using DaltaRen.Client.LicenseManagement.ArticleManagement;
 using DaltaRen.Client.LicenseManagement.Repository;
-using DaltaRen.Client.LicenseManagement.Hardware;
 using DrmContract = DaltaRen.Client.Contract.LicenseManagement.DrmServiceCommunication;
 using DaltaRen.Client.PersistenceModels;
 

@@ -1,16 +1,16 @@
 using System.Collections.Generic;
 using System.Linq;
-using Composition = System.ComponentModel.Composition;
 using ComponentModel = System.ComponentModel;
 
 namespace DaltaRen.Client.Bootstrapping
 {
+    using Composition = System.ComponentModel.Composition;
+
     //---------------------------------------------------------------------------
     /// <summary>
     /// This class is a singleton that keeps track of any errors that might have
     /// been encountered while loading the drm files.
     /// </summary>
-    [Composition.Export(typeof(IDrmFileLoadingErrorsTracker))]
     [Composition.PartCreationPolicy(Composition.CreationPolicy.Shared)]
     internal class DrmFileLoadingErrorsTracker
         : IDrmFileLoadingErrorsTracker

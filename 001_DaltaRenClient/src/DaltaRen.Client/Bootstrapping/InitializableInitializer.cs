@@ -2,11 +2,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using Composition = System.ComponentModel.Composition;
 using ComponentModel = System.ComponentModel;
 
 namespace DaltaRen.Client.Bootstrapping
 {
+    using Composition = System.ComponentModel.Composition;
+
     //---------------------------------------------------------------------------
     /// <summary>
     /// Initializes the objects that are implementing the IInitializable interface.

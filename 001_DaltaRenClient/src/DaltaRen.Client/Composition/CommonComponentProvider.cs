@@ -10,6 +10,8 @@ namespace DaltaRen.Client.Composition
     using DaltaRen.Client.Contract.Integration;
     using DaltaRen.Contract.Logging;
     using DaltaRen.Shared.Infrastructure.License;
+    using ILicenseFormatter = DaltaRen.Client.Contract.LicenseManagement.ILicenseFormatter;
+    using ILicenseHelper = DaltaRen.Client.Contract.LicenseManagement.ILicenseHelper;
     using DaltaRen.Shared.Infrastructure.Xml;
 
     /// <summary>

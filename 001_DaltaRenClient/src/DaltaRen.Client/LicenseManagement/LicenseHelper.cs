@@ -180,5 +180,15 @@ namespace DaltaRen.Client.LicenseManagement
         {
             return LicenseHelperType.GetExpirationDate(articleNumber);
         }
+
+        public bool CanLicenseUsedMultipleTimes(string articleNumber)
+        {
+            return LicenseHelperType.CanLicenseUsedMultipleTimes(articleNumber);
+        }
+
+        public bool IsEngineeringPcSoftwareLicense(string articleNumber)
+        {
+            return LicenseHelperType.IsEngineeringPcSoftwareLicense(articleNumber);
+        }
     }
 }

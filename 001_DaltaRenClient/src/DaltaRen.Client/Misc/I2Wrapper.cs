@@ -37,7 +37,7 @@ namespace DaltaRen.Client.Misc
         {
             CheckAuthentication();
 
-            _fileEncryptor.EncryptData(fileName, data);
+            _fileEncryptor.EncryptData(data, fileName);
         }
 
         private void CheckAuthentication()

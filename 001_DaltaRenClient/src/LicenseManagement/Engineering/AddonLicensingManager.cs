@@ -57,7 +57,7 @@ namespace DaltaRen.Client.LicenseManagement.Engineering
 
             if (addonEntry.Key == null)
             {
-                return new AddonLicensingStatus(productKey, new ProductLicensingStatus.UnknownAddonStatus());
+                return new AddonLicensingStatus(productKey, new Licensing.ProductLicensingStatus.UnknownAddonStatus());
             }
 
             return new AddonLicensingStatus(productKey, addonEntry.Value.CurrentProductLicensingStatus);

@@ -59,6 +59,10 @@ namespace DaltaRen.Client.Contract.LicenseManagement
         /// </summary>
         RepositoryFileIOError = 30000,
 
-        UnnecessaryEvaluationExtensionLicense = 30001
+        UnnecessaryEvaluationExtensionLicense = 30001,
+
+        UnknownError = int.MaxValue,
+        BlacklistedLicense = LicenseIsBlocked,
+        None = Unknown
     }
 }

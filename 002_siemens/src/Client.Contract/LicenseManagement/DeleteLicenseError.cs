@@ -45,6 +45,17 @@ namespace DaltaRen.Client.Contract.LicenseManagement
         /// <summary>
         /// An error occurred when reading/writing to the local file system or repository
         /// </summary>
-        RepositoryFileIOError = 30000
+        RepositoryFileIOError = 30000,
+
+        IntegratorIsNotAllowedToDeleteLicense = 40001,
+        LicenseNotExistOnDrmService = NotExist,
+        LicenseNotExistOnRepository = NotExist,
+        LicenseIsNotTransferable = NotTransferable,
+        BeforeDeleteEventNotSucceeded = CancelledByClient,
+        LicenseCannotBeSuspended = CannotDeactivate,
+        MightIntegratePackageButDoesntHaveInternetOrIntranetConnection = NoInternet,
+        UnexpectedErrorOnDrmService = ServiceException,
+        UnexpectedError = Unknown,
+        InvalidLicenseStatus = InUse
     }
 }

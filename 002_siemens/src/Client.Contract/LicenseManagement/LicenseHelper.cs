@@ -69,5 +69,9 @@ namespace DaltaRen.Client.Contract.LicenseManagement
         bool IsTimeLimitedLicense(string articleNumber);
 
         DateTime GetExpirationDate(string articleNumber);
+
+        bool CanLicenseUsedMultipleTimes(string articleNumber);
+
+        bool IsEngineeringPcSoftwareLicense(string articleNumber);
     }
 }

@@ -9,5 +9,10 @@ namespace DaltaRen.Shared.Infrastructure.Utilities.Null
         {
             return source != null && source.Any();
         }
+
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> source)
+        {
+            return !source.IsNotNullOrEmpty();
+        }
     }
 }

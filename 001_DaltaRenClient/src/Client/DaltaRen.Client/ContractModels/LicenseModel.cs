@@ -2,6 +2,7 @@ using System;
 using DaltaRen.Client.Contract.LicenseManagement;
 using DaltaRen.Client.Extensions;
 using DaltaRen.Shared.Infrastructure.License;
+using LicenseStatus = DaltaRen.Client.Contract.LicenseManagement.LicenseStatus;
 
 namespace DaltaRen.Client.ContractModels
 {

@@ -8,14 +8,15 @@ using DaltaRen.Client.Contract.LicenseManagement;
 using DaltaRen.Client.Contract.LicenseManagement.DrmServiceCommunication;
 using DaltaRen.Client.ContractModels;
 using DaltaRen.Client.FileLock;
-using DaltaRen.Client.Helper;
 using DaltaRen.Client.LicenseManagement.Repository;
 using DaltaRen.Client.LicenseManagement.StatusTracking;
 using DaltaRen.Client.PersistenceModels;
 using DaltaRen.Contract.Logging;
 using DaltaRen.Shared.Infrastructure.License;
+using LicenseStatus = DaltaRen.Client.Contract.LicenseManagement.LicenseStatus;
 using DaltaRen.Shared.Infrastructure.ServiceContract;
 using DaltaRen.Shared.Infrastructure.Utilities.Event;
+using DaltaRen.Shared.Infrastructure.Utilities.Null;
 using ClientLicenseMisuse = DaltaRen.Client.Contract.LicenseManagement.LicenseMisuse;
 using ServiceLicenseMisuse = DaltaRen.Shared.Infrastructure.ServiceContract.LicenseMisuse;
 
@@ -148,7 +149,7 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
             {
                 try
                 {
-                    await licenseRepositoryExtended.UpdateLicenseStatusAsync(onLicensesStatusSynchronized.GetLicenses(), rollbackOnException: false).ConfigureAwait(continueOnCapturedContext: false);
+                    await licenseRepositoryExtended.UpdateLicenseStatusAsync(onLicensesStatusSynchronized.GetLicenses(), saveFile: false).ConfigureAwait(continueOnCapturedContext: false);
                 }
                 catch (LockFileException)
                 {
@@ -168,7 +169,7 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
 
         private bool updateLicenseStatusOfLicenseIfLicenseStatusResultExists(LicenseModel license, GetLicenseStatusResult licenseStatusResult, OnLicensesStatusSynchronized onLicensesStatusSynchronized)
         {
-            LicenseStatus licenseStatus = licenseStatusResult.LicenseStatus;
+            LicenseStatus licenseStatus = licenseStatusResult.LicenseStatus.ToClientLicenseStatus();
             if (licenseStatus == license.Status && string.Equals(licenseStatusResult.HardwareId, license.HardwareId, StringComparison.Ordinal))
             {
                 return false;

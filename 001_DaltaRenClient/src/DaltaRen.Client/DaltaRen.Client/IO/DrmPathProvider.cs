@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Abstractions;
 using DaltaRen.Client.Contract;
 using DaltaRen.Client.Contract.Integration;
-using DaltaRen.Client.Integration.UWP;
 using DaltaRen.Contract.Logging;
 
 namespace DaltaRen.Client.IO

@@ -7,6 +7,7 @@ using DaltaRen.Client.Extensions;
 using DaltaRen.Client.LicenseManagement.Repository;
 using DaltaRen.Contract.Logging;
 using DaltaRen.Shared.Infrastructure.License;
+using LicenseStatus = DaltaRen.Client.Contract.LicenseManagement.LicenseStatus;
 
 namespace DaltaRen.Client.Device.Licensing
 {

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
 
-using DaltaRen.Client.Contract.Device.Enums;
 using DaltaRen.Client.Contract.Device.Licensing;
 using DaltaRen.Client.Contract.LicenseManagement;
 using DaltaRen.Client.Extensions;
-using DaltaRen.Client.Device.Mapping;
 using DaltaRen.Client.LicenseManagement;
 using DaltaRen.Client.LicenseManagement.Repository;
 using DaltaRen.Contract.Logging;

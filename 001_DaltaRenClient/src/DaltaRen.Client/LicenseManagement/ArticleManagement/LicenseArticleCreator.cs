@@ -104,7 +104,7 @@ namespace DaltaRen.Client.LicenseManagement.ArticleManagement
                 }
                 catch (CultureNotFoundException e)
                 {
-                    _logger.Warn(Contract.Resources.CultureNotFound, e);
+                    _logger.Warn(Contract.Resources.Strings.CultureNotFound, e);
                 }
 
                 if (cultureSpecificString is null)

@@ -4,7 +4,6 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using System.Threading.Tasks;
 using DaltaRen.Client.Contract.LicenseManagement.DrmServiceCommunication;
-using DaltaRen.Client.Contract.LicenseManagement.DrmServicePollingService;
 using DaltaRen.Client.Cryptography;
 using DaltaRen.Client.FileLock;
 using DaltaRen.Client.IO;

@@ -5,13 +5,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DaltaRen.Client.Contract.Integration;
-using DaltaRen.Client.Entities;
-using DaltaRen.Client.Integration;
 using DaltaRen.Client.IO;
 using DaltaRen.Client.LicenseManagement.DrmServiceCommunication;
 using DaltaRen.Client.PersistenceModels;
 using DaltaRen.Contract.Logging;
 using DaltaRen.Shared.Infrastructure.License;
+using ILicenseFormatter = DaltaRen.Client.Contract.LicenseManagement.ILicenseFormatter;
 using DaltaRen.Shared.Infrastructure.ServiceContract;
 using DaltaRen.Shared.LicenseDecrypt;
 

@@ -4,6 +4,8 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
     {
         AutoAssign,
         ManualAssign,
-        UploadAssign
+        UploadAssign,
+
+        AutomatedAssign = AutoAssign
     }
 }

@@ -13,6 +13,7 @@ namespace DaltaRen.Client.LicenseManagement.Engineering.Licensing
     using DaltaRen.Client.LicenseManagement.Repository;
     using DaltaRen.Contract.Logging;
     using DaltaRen.Shared.Infrastructure.License;
+    using ILicenseFormatter = DaltaRen.Client.Contract.LicenseManagement.ILicenseFormatter;
 
     /// <summary>
     /// Factory implementation for creating instances of <see cref="IProductLicensingHandler"/>.

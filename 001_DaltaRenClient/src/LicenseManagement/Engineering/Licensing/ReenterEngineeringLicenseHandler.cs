@@ -10,6 +10,7 @@ using DaltaRen.Client.LicenseManagement.Repository;
 using DaltaRen.Client.LicenseManagement.StatusTracking;
 using DaltaRen.Client.LicenseManagement.Validation;
 using DaltaRen.Shared.Infrastructure.License;
+using LicenseStatus = DaltaRen.Client.Contract.LicenseManagement.LicenseStatus;
 using DaltaRen.Shared.Infrastructure.Utilities.Event;
 
 namespace DaltaRen.Client.LicenseManagement.Engineering.Licensing
@@ -109,7 +110,7 @@ namespace DaltaRen.Client.LicenseManagement.Engineering.Licensing
 
         private async Task ValidateLicenseAndSetErrorResultAsync(ILicense license, CanReenterLicenseCheckResult result)
         {
-            var errors = await _licenseValidator.ValidateLicensesAsync(new[] { license.LicenseKey }, license.CustomerName).ConfigureAwait(false);
+            var errors = await _licenseValidator.ValidateLicensesAsync(new[] { license.LicenseKey }, license.CustomerName, System.Threading.CancellationToken.None).ConfigureAwait(false);
             var validationResult = errors.Single();
             if (validationResult.IsValid)
             {

@@ -24,7 +24,7 @@ internal class SynchronizationResultCreator : ISynchronizationResultCreator
                 if (physicalDevicelicenseInfo.FailedReason == DeviceSynchronizationFailedReason.CommunicationFailure)
                 {
                     return new DeviceSynchronizationResult(physicalDevicelicenseInfo.DeviceId,
-                        physicalDevicelicenseInfo.DeviceCommunicationException);
+                        null, physicalDevicelicenseInfo.DeviceCommunicationException, physicalDevicelicenseInfo.FailedReason);
                 }
 
                 if (physicalDevicelicenseInfo.FailedReason == DeviceSynchronizationFailedReason.LicenseAssignmentOverflow)
@@ -33,7 +33,7 @@ internal class SynchronizationResultCreator : ISynchronizationResultCreator
                         physicalDevicelicenseInfo.LicenseAssignmentConflicts.Cast<ILicenseAssignmentConflict>().ToList().AsReadOnly();
                     return new DeviceSynchronizationResult(physicalDevicelicenseInfo.DeviceId,
                         physicalDevicelicenseInfo.PhysicalDeviceLicensingInfo,
-                        unresolvedConflicts);
+                        failedReason: physicalDevicelicenseInfo.FailedReason, unresolvedConflicts: unresolvedConflicts);
                 }
 
                 if (physicalDevicelicenseInfo.FailedReason == (DeviceSynchronizationFailedReason)int.MaxValue)
@@ -45,7 +45,7 @@ internal class SynchronizationResultCreator : ISynchronizationResultCreator
 
                 return new DeviceSynchronizationResult(physicalDevicelicenseInfo.DeviceId,
                     physicalDevicelicenseInfo.PhysicalDeviceLicensingInfo,
-                    physicalDevicelicenseInfo.FailedReason);
+                    failedReason: physicalDevicelicenseInfo.FailedReason);
             }).ToList().AsReadOnly());
     }
 }

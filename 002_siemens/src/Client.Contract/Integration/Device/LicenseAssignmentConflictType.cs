@@ -4,6 +4,10 @@ namespace DaltaRen.Client.Contract.Integration.Device
     {
         LicenseUsed,
         LicenseBlocked,
-        LicenseNotExist
+        LicenseNotExist,
+
+        AlreadyUsed = LicenseUsed,
+        BlockedByDrm = LicenseBlocked,
+        LicenseToAssignIsNotEntered = LicenseNotExist
     }
 }

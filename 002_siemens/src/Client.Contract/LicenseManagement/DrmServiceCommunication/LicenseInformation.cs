@@ -31,5 +31,9 @@ namespace DaltaRen.Client.Contract.LicenseManagement
         /// Übertragen der Lizenzstatus Beschreibung - LicenseStatusDescription
         /// </summary>
         LicenseStatusDescription,
+
+        Blacklist = LicenseBlacklist,
+        Articles = LicenseArticle,
+        StatusDescriptions = LicenseStatusDescription
     }
 }

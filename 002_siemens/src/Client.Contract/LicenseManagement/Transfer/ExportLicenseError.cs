@@ -9,6 +9,16 @@ namespace DaltaRen.Client.Contract.LicenseManagement.Transfer
         InUseTimeLimitedLicense,
         NonTransferableLicense,
         InUseRuntimeLicense,
-        SynchronizeStatusFailed
+        SynchronizeStatusFailed,
+
+        AccessDenied = 8,
+        LicenseFileLocked = ObtainFileLockFailed,
+        FailedObtainLockFile = ObtainFileLockFailed,
+        ServiceOffline = ContactOnlineServiceNotAllowed,
+        FailedDrmServiceCommunication = ContactOnlineServiceNotAllowed,
+        FailedNotFound = LicenseNotFound,
+        FailedNotTransferable = NonTransferableLicense,
+        FailedLimitedVersion = InUseTimeLimitedLicense,
+        FailedRuntimeLicense = InUseRuntimeLicense
     }
 }

@@ -8,6 +8,16 @@ namespace DaltaRen.Client.Contract.LicenseManagement.Transfer
         AlreadyEnteredLicense,
         UnrecognizedLicense,
         UsedLicense,
-        SynchronizeStatusFailed
+        SynchronizeStatusFailed,
+
+        RepositoryLocked = ObtainFileLockFailed,
+        FailedObtainLockFile = ObtainFileLockFailed,
+        FailedDrmServiceCommunication = ContactOnlineServiceNotAllowed,
+        AlreadyExists = AlreadyEnteredLicense,
+        InvalidFormat = UnrecognizedLicense,
+        TrackSynchronizationFailed = SynchronizeStatusFailed,
+        FailedLicenseStatusSynchronization = SynchronizeStatusFailed,
+        FailedGetLicenseStatus = SynchronizeStatusFailed,
+        UnTransferableLicense = UsedLicense
     }
 }

@@ -19,6 +19,10 @@ namespace DaltaRen.Client.Contract.Integration
         /// License transfer, acquire or release licenses.
         /// </summary>
         LicenseTransfer,
+
+        CheckLicense = VerifyAnonymousLicense,
+        SynchronizeLicenseStatus = DeleteAnonymousLicense,
+        ExecuteLicenseRequest = LicenseTransfer
     }
 
 }

@@ -7,6 +7,7 @@ using DaltaRen.Client.Contract.Device.Licensing;
 using DaltaRen.Client.Contract.LicenseManagement;
 using DaltaRen.Client.LicenseManagement.Repository;
 using DaltaRen.Shared.Infrastructure.License;
+using LicenseStatus = DaltaRen.Client.Contract.LicenseManagement.LicenseStatus;
 using DaltaRen.Contract.Logging;
 
 namespace DaltaRen.Client.Device.Licensing.Workflows

@@ -16,6 +16,7 @@ using DaltaRen.Client.LicenseManagement.StatusTracking;
 using DaltaRen.Client.Threading.FileSystem;
 using DaltaRen.Contract.Logging;
 using DaltaRen.Shared.Infrastructure.License;
+using ILicenseFormatter = DaltaRen.Client.Contract.LicenseManagement.ILicenseFormatter;
 using DaltaRen.Shared.Infrastructure.Utilities.Event;
 using IDeviceSynchronizationConflictHandler =
 	DaltaRen.Client.Device.Synchronization.ConflictHandling.IDeviceSynchronizationConflictHandler;

@@ -49,6 +49,15 @@ namespace DaltaRen.Client.Contract.Device.Synchronization
         /// Any other reason. Check ExtendedFailedReason - will be an Int32.MaxValue
         /// </summary>
         ExtendedFailedReason = Int32.MaxValue,
+
+        OfflineDevice = DeviceCommunicationException,
+        CommunicationFailure = DeviceCommunicationException,
+        LicenseAssignmentConflict = UnresolvedConflict,
+        LicenseAssignmentOverflow = UnresolvedConflict,
+        NotTransferableLicense = LicenseNotTransferable,
+        ExceedMaximumLicenseAssignment = ExceedMaximumLicenseCount,
+        NotEnoughStorage = StorageNotAvailable,
+        LicenseFileIsInvalid = LicenseReadingError
     }
 
     /// <summary>

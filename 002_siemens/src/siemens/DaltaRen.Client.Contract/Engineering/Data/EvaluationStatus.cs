@@ -34,5 +34,14 @@ namespace DaltaRen.Client.Contract.Engineering
         /// The system date time has been changed back.
         /// </summary>
         SystemDateTimeChangedBack = 5,
+
+        Evaluation = EvaluationModeValid,
+        EvaluationRunning = EvaluationModeValid,
+        InEvaluation = EvaluationModeValid,
+        EvaluationExpired = EvaluationModeExpired,
+        Normal = ExpirationDateModeValid,
+        Expired = ExpirationDateModeExpired,
+        TimeChange = SystemDateTimeChangedBack,
+        Complete = Unknown
     }
 }

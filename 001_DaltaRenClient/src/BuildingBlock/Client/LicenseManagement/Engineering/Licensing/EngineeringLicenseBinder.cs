@@ -12,6 +12,7 @@ using DaltaRen.Client.LicenseManagement.StatusTracking;
 using DaltaRen.Client.Threading.FileSystem;
 using DaltaRen.Contract.Logging;
 using DaltaRen.Shared.Infrastructure.License;
+using LicenseStatus = DaltaRen.Client.Contract.LicenseManagement.LicenseStatus;
 
 namespace DaltaRen.Client.LicenseManagement.Engineering.Licensing
 {

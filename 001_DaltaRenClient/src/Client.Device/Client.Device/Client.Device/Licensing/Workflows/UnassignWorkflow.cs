@@ -10,6 +10,7 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
 	using DaltaRen.Client.FileLock;
 	using DaltaRen.Client.LicenseManagement.Repository;
 	using DaltaRen.Shared.Infrastructure.License;
+	using LicenseStatus = DaltaRen.Client.Contract.LicenseManagement.LicenseStatus;
 	using DaltaRen.Shared.Infrastructure.Utilities.Event;
 	using DaltaRen.Shared.Infrastructure.Utilities.Null;
 

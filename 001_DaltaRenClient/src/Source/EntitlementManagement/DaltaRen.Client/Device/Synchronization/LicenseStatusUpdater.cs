@@ -7,6 +7,7 @@ using DaltaRen.Client.LicenseManagement.Repository;
 using DaltaRen.Client.LicenseManagement.StatusTracking;
 using DaltaRen.Contract.Logging;
 using DaltaRen.Shared.Infrastructure.License;
+using LicenseStatus = DaltaRen.Client.Contract.LicenseManagement.LicenseStatus;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;

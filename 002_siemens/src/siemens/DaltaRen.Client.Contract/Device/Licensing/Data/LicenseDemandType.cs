@@ -14,5 +14,8 @@ namespace DaltaRen.Client.Contract.Device.Licensing
         /// Dynamic demand.
         /// </summary>
         Dynamic = 1,
+
+        ExtraData = 2,
+        OptionalDiscourage = 3
     }
 }

@@ -14,5 +14,7 @@ namespace DaltaRen.Client.Contract.Device.Licensing
         /// Synchronize from the repository to the project.
         /// </summary>
         RepositoryToProject = 1,
+
+        SetStatusLocal = RepositoryToProject
     }
 }

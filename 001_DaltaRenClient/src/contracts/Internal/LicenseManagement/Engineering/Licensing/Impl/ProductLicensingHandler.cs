@@ -9,12 +9,12 @@ using DaltaRen.Client.ContractModels;
 using DaltaRen.Client.FileLock;
 using DaltaRen.Client.LicenseManagement.DrmServiceCommunication;
 using DaltaRen.Client.LicenseManagement.Repository;
-using DaltaRen.Client.LicenseManagement.Extensions;
 using DaltaRen.Client.LicenseManagement.Engineering.Licensing.ProductLicensingStatus;
 using DaltaRen.Client.Threading;
 using DaltaRen.Client.Threading.FileSystem;
 using DaltaRen.Contract.Logging;
 using DaltaRen.Shared.Infrastructure.License;
+using LicenseStatus = DaltaRen.Client.Contract.LicenseManagement.LicenseStatus;
 
 namespace DaltaRen.Client.LicenseManagement.Engineering.Licensing;
 

@@ -8,14 +8,13 @@ using System.Threading.Tasks;
 using JetBrains.Annotations;
 using DaltaRen.Client.Contract.Device.Licensing;
 using DaltaRen.Client.Contract.LicenseManagement;
-using DaltaRen.Client.Contract.Status.Workflows;
-using DaltaRen.Client.Device.Licensing.Common;
 using DaltaRen.Client.Extensions;
 using DaltaRen.Client.FileLock;
 using DaltaRen.Client.LicenseManagement.Repository;
 using DaltaRen.Client.LicenseManagement.StatusTracking;
 using DaltaRen.Contract.Logging;
 using DaltaRen.Shared.Infrastructure.License;
+using LicenseStatus = DaltaRen.Client.Contract.LicenseManagement.LicenseStatus;
 
 namespace DaltaRen.Client.Device.Licensing.Workflows
 {

@@ -1,0 +1,6 @@
+namespace DaltaRen.Client.Cryptography.FNV1a
+{
+    internal interface IFNV1aHash : IHashAlgorithm
+    {
+    }
+}
