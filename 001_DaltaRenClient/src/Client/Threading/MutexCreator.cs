@@ -26,7 +26,14 @@ namespace DaltaRen.Client.Threading
             var security = new MutexSecurity();
 
             security.AddAccessRule(rule);
-            mutex.SetAccessControl(security);
+            try
+            {
+                mutex.SetAccessControl(security);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // Mutex access rules are not supported off Windows.
+            }
 
             var mutexWrapper = new MutexWrapper(mutex);
 

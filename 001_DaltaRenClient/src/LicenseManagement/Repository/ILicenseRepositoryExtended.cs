@@ -32,10 +32,10 @@ namespace DaltaRen.Client.LicenseManagement.Repository
         /// </summary>
         void UpdateLicenseStatus(
             IEnumerable<ILicense> licenses,
-            bool saveFile = true);
+            bool rollbackOnException = true);
 
         Task UpdateLicenseStatusAsync(
             IEnumerable<ILicense> licenses,
-            bool saveFile = true);
+            bool rollbackOnException = true);
     }
 }

@@ -149,7 +149,7 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
             {
                 try
                 {
-                    await licenseRepositoryExtended.UpdateLicenseStatusAsync(onLicensesStatusSynchronized.GetLicenses(), saveFile: false).ConfigureAwait(continueOnCapturedContext: false);
+                    await licenseRepositoryExtended.UpdateLicenseStatusAsync(onLicensesStatusSynchronized.GetLicenses(), rollbackOnException: false).ConfigureAwait(continueOnCapturedContext: false);
                 }
                 catch (LockFileException)
                 {
