@@ -85,13 +85,15 @@ namespace DaltaRen.Client.AccessControl
                 reservedFileName.Append(
                     invalidChars.Contains(c) ? '_' : c);
             }
-            reservedFileName.Append('\\');
+            reservedFileName.Append(Path.DirectorySeparatorChar);
 
             var systemIdPath = reservedFileName.ToString();
 
+            var commonDocuments = Environment.GetFolderPath(
+                    Environment.SpecialFolder.CommonDocuments);
             credentialBasePath = Path.Combine(
-                Environment.GetFolderPath(
-                    Environment.SpecialFolder.CommonDocuments),
+                // Mono has no common documents folder
+                commonDocuments.Length > 0 ? commonDocuments : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 MessageStrings.security,
                 systemIdPath);
         }

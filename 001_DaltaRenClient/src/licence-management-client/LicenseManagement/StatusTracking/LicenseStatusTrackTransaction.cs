@@ -7,7 +7,6 @@ using DaltaRen.Contract.Logging;
 
 namespace DaltaRen.Client.LicenseManagement.StatusTracking
 {
-    [Export(typeof(ILicenseStatusTrackTransaction))]
     [PartCreationPolicy(CreationPolicy.Shared)]
     internal class LicenseStatusTrackTransaction : ILicenseStatusTrackTransaction, IDisposable
     {

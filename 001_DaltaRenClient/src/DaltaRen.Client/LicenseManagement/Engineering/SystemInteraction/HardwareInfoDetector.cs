@@ -42,7 +42,15 @@ namespace DaltaRen.Client.LicenseManagement.Engineering.SystemInteraction
             {
                 if (macAddresses == null)
                 {
-                    macAddresses = DetectMacAddresses();
+                    try
+                    {
+                        macAddresses = DetectMacAddresses();
+                    }
+                    catch (NotImplementedException)
+                    {
+                        // WMI is missing on Mono.
+                        macAddresses = new string[0];
+                    }
                 }
                 return macAddresses;
             }
