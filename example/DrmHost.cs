@@ -11,8 +11,8 @@ namespace Example
 {
     /// <summary>
     /// The host's side of the DRM client, made from the command-line settings:
-    /// --data DIR (licence repository), --runtime DIR (DRM runtime folder), --endpoint URL (licence service; without it
-    /// the client works offline), --product SHORT-ARTICLE-NUMBER, --addons GUID:SHORT-ARTICLE-NUMBER,...,
+    /// --data DIR (licence repository), --runtime DIR (DRM runtime folder), --endpoint URL (licence service; without it or with
+    /// --offline the client works offline), --product SHORT-ARTICLE-NUMBER, --addons GUID:SHORT-ARTICLE-NUMBER,...,
     /// --devices DIR (the simulated devices), --conflicts resolve|keep, --application-id GUID, --log (client log to stderr).
     /// </summary>
     public class DrmHost : IDrmIntegration, IEnvironment, IProductLicenseRequirement, IAddonLicenseRequirementsInfo, ILicenseAssignmentConflictResolver
@@ -42,9 +42,9 @@ namespace Example
 
         public IAddonLicenseRequirementsInfo AddonLicenseRequirementsInfo => this;
 
-        public IWcfClientConfiguration DrmServiceClientConfiguration => CanContactOnlineService ? new DefaultWcfClientConfiguration(_settings["endpoint"]) : null;
+        public IWcfClientConfiguration DrmServiceClientConfiguration => _settings.Has("endpoint") ? new DefaultWcfClientConfiguration(_settings["endpoint"]) : null;
 
-        public bool CanContactOnlineService => _settings.Has("endpoint");
+        public bool CanContactOnlineService => _settings.Has("endpoint") && !_settings.Has("offline");
 
         public string LicenseRepositoryDataFolder { get; }
 

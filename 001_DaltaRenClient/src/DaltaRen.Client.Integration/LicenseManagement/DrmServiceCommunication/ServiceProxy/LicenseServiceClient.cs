@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.ServiceModel;
 using DaltaRen.Client.Contract.Integration;
 using DaltaRen.Shared.Infrastructure.ServiceContract;
@@ -12,6 +13,13 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication.ServiceProxy
     internal class LicenseServiceClient : ClientBase<ILicenseService>, ILicenseService
     {
         private const int MaxMessageSize = 64 * 1024 * 1024;
+
+        static LicenseServiceClient()
+        {
+            // Mono's configuration system is not thread-safe while it first loads a section group, which the first
+            // messages serialised at the same time would do together.
+            ConfigurationManager.GetSection("system.runtime.serialization/dataContractSerializer");
+        }
 
         public LicenseServiceClient()
         {
