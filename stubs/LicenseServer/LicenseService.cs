@@ -173,7 +173,8 @@ namespace Stubs.LicenseServer
                 Log("SynchronizeLicenseStatus: {0}", string.Join(", ", results.Select(result => LicenseFormatter.GetMaskedLicenseKey(result.StatusTransition?.LicenseKey) + " " + result.StatusTransition?.PreviousStatus + "->" + result.StatusTransition?.NewStatus + " " + result.ResultCode)));
                 return new SynchronizeLicenseStatusResponse
                 {
-                    ResultCode = 0,
+                    // a refused transition makes the whole answer report its code, so the client keeps the refused tracks
+                    ResultCode = results.Select(result => result.ResultCode).FirstOrDefault(code => code != 0),
                     ResultMessage = results.Count(result => result.ResultCode == 0) + " of " + results.Count + " transition(s) accepted.",
                     Results = results
                 };

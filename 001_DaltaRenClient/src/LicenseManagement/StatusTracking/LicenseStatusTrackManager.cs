@@ -285,6 +285,11 @@ namespace DaltaRen.Client.LicenseManagement.StatusTracking
 		private bool IsExtensionLicenseForbidden(StatusTransition statusTransition)
 		{
 			var licenseData = _licenseValidator.ValidateLicenseByDrmCore(statusTransition.LicenseKey, statusTransition.CustomerName).LicenseData;
+			if (licenseData == null)
+			{
+				// the key is not valid, so it is no evaluation extension licence
+				return false;
+			}
 			var articleNumber = LicenseArticleHelper.GetArticleNumberString(licenseData.ArticleNumber);
 
 			var isEvaluationExtension = _licenseHelper.IsEvaluationExtensionLicense(articleNumber);
