@@ -37,7 +37,7 @@ namespace Security.Tests.Client
         {
         }
 
-        public Drm(string folder, params string[] settings)
+        private Drm(string folder, string[] settings)
         {
             Folder = folder;
             var host = new DrmHost(new Settings(new[] { "--data", DataFolder, "--devices", Path.Combine(folder, "devices"), "--endpoint", Server.Endpoint }.Concat(settings).ToArray()));
@@ -67,6 +67,9 @@ namespace Security.Tests.Client
 
         /// <summary>Starts a client that contacts the licence service, once its first synchronisation has ended.</summary>
         public static Drm Online(params string[] settings) => new Drm(NewFolder(), settings);
+
+        /// <summary>Starts a client, offline, on the given folder.</summary>
+        public static Drm At(string folder) => new Drm(folder, new[] { "--offline" });
 
         public bool InitiallySynchronized { get; }
 

@@ -21,7 +21,7 @@ namespace Security.Tests.Client
                 drm.Get<ILicenseRepositoryExtended>().AddLicenses(new[] { drm.License("AAAAA-BBBBB-CCCCC-DDDDD-EEEEE-FFFFF-GGGGG-HHHHH", Drm.Engineering) });
             }
 
-            using (var drm = new Drm(folder))
+            using (var drm = Drm.At(folder))
             {
                 Assert.Single(drm.Get<ILicenseRepositoryAccessor>().LoadFromRepository().Licenses);
             }
@@ -34,7 +34,7 @@ namespace Security.Tests.Client
             Directory.CreateDirectory(Path.Combine(folder, "data"));
             File.WriteAllText(Path.Combine(folder, "data", "Licenses.xml"), "damaged");
 
-            using (var drm = new Drm(folder))
+            using (var drm = Drm.At(folder))
             {
                 Assert.Contains(DrmFileLoadingError.CannotDecryptLicenseFile, drm.Errors.DrmFileLoadingErrors);
             }

@@ -251,7 +251,9 @@ namespace DaltaRen.Client.LicenseManagement.Repository
 
         public void AddLicenses(IEnumerable<ILicense> licenses)
         {
-            var licensesToAdd = licenses.ToList();
+            var addingLicenses = licenses.Select(license => new AddingLicense((LicenseModel)license)).ToList();
+            EventHelper.RaiseAsync(this, AddingLicenses, new AddingLicenseEventArgs(addingLicenses)).GetAwaiter().GetResult();
+            var licensesToAdd = addingLicenses.Where(adding => !adding.PreventAdding).Select(adding => (ILicense)adding.License).ToList();
             Persist(licensesToAdd);
             UpdateCache(licensesToAdd);
             RaiseChanged(LicensesAdded, licensesToAdd);
