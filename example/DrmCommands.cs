@@ -44,7 +44,7 @@ namespace Example
             return false;
         }
 
-        private static void Start(Settings settings, Action<DrmBootstrapper> job)
+        public static void Start(Settings settings, Action<DrmBootstrapper> job)
         {
             var client = new DrmBootstrapper();
             var errors = client.InitializeAsync(new DrmHost(settings)).GetAwaiter().GetResult();

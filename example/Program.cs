@@ -21,7 +21,7 @@ namespace Example
             try
             {
                 var settings = new Settings(args.Skip(1).ToArray());
-                if (!FirmwareCommands.Run(args[0], settings) && !DrmCommands.Run(args[0], settings))
+                if (!FirmwareCommands.Run(args[0], settings) && !DrmCommands.Run(args[0], settings) && !RuntimeCommands.Run(args[0], settings))
                 {
                     Console.WriteLine("unknown command " + args[0]);
                     return 2;

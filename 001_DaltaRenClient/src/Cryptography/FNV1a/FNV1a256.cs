@@ -45,7 +45,7 @@ namespace DaltaRen.Client.Cryptography.FNV1a
 
         protected override byte[] HashFinal()
         {
-            return _hash.ToByteArray().Take(32).Reverse().ToArray();
+            return _hash.ToByteArray().Concat(new byte[32]).Take(32).Reverse().ToArray();
         }
 
         byte[] IHashAlgorithm.ComputeHash(Stream input)
