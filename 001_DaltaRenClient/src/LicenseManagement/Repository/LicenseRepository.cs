@@ -110,6 +110,11 @@ namespace DaltaRen.Client.LicenseManagement.Repository
 
         public event AsyncEventHandler UpdatingRepository;
 
+        /// <summary>
+        /// The licence models, loaded on first use; callers hold the lock.
+        /// </summary>
+        private List<LicenseModel> Cache => _licenses ?? (_licenses = LoadLicenses());
+
         public bool AnyPendingChanges
         {
             get
@@ -125,7 +130,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository
         {
             lock (_syncRoot)
             {
-                return (_licenses ?? (_licenses = LoadLicenses())).ToList().AsReadOnly();
+                return Cache.ToList().AsReadOnly();
             }
         }
 
@@ -396,13 +401,12 @@ namespace DaltaRen.Client.LicenseManagement.Repository
         {
             lock (_syncRoot)
             {
-                var cache = _licenses ?? (_licenses = LoadLicenses());
                 foreach (var license in licenses)
                 {
-                    cache.RemoveAll(model => model.IsTheSameLicense(license.LicenseKey));
+                    Cache.RemoveAll(model => model.IsTheSameLicense(license.LicenseKey));
                     if (license.Status != LicenseStatus.Deactivated)
                     {
-                        cache.Add((LicenseModel)license);
+                        Cache.Add((LicenseModel)license);
                     }
                 }
             }
