@@ -1,14 +1,21 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Numerics;
+using System.Reflection;
+using System.Text;
 using System.Threading.Tasks;
 using DaltaRen.Client.Contract.Device.Licensing;
 using DaltaRen.Client.Contract.Misc;
 using DaltaRen.Client.Contract.LicenseManagement;
+using DaltaRen.Client.ContractModels;
 using DaltaRen.Client.LicenseManagement.Repository;
 using DaltaRen.Client.Cryptography;
+using DaltaRen.Client.Cryptography.FNV1a;
 using DaltaRen.Client.Device.Communication;
+using DaltaRen.Client.Device.Synchronization;
 using Example;
 using Stubs.Devices;
 using Xunit;
@@ -148,6 +155,29 @@ namespace Security.Tests.Client
                 Assert.Equal(Key, drm.Get<IDeviceDataEncryptor>().Decrypt(written, storageKey).Single().LicenseKey);
                 Assert.IsType<LicenseInfoReadingException>(result.DeviceCommunicationException);
             }
+        }
+
+        [Fact]
+        public void The_device_key_is_the_fnv1a_256_hash_of_the_storage_key()
+        {
+            var hash = new FNV1a256();
+            var offsetBasis = Number(hash.ComputeHash(new byte[0]));
+            var storageKey = Encoding.ASCII.GetBytes("storage key");
+            var expected = storageKey.Aggregate(offsetBasis, (value, next) => (value ^ next) * (BigInteger.Pow(2, 168) + 0x163) % BigInteger.Pow(2, 256));
+
+            Assert.Equal(expected, Number(hash.ComputeHash(storageKey)));
+        }
+
+        private static BigInteger Number(byte[] bigEndian) => new BigInteger(bigEndian.Reverse().Concat(new byte[1]).ToArray());
+
+        [Fact]
+        public void The_device_synchronization_finds_a_key_the_device_formats_otherwise()
+        {
+            var comparer = (IEqualityComparer<ILicense>)typeof(UploadDownloadManager).GetNestedType("LicenseComparer", BindingFlags.NonPublic)
+                .GetMethod("CreateInstance", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            var onDevice = new LicenseModel(Key.Replace("-", "").ToLowerInvariant());
+
+            Assert.Single(new ILicense[] { onDevice }.Intersect(new[] { new LicenseModel(Key) }, comparer));
         }
 
         [Fact]

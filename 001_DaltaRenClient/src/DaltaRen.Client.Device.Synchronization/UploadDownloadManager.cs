@@ -204,7 +204,7 @@ namespace DaltaRen.Client.Device.Synchronization
                 KeyValuePair<StorageLocation, List<ILicense>> kvp = deviceSideLicense;
                 List<ILicense> list = deviceLicensesAdjustment.LicensesToAssign.Where<ILicense>((Func<ILicense, bool>)(x => kvp.Value.Contains<ILicense>(x, this.licenseComparer))).ToList<ILicense>();
                 if (!list.Any<ILicense>())
-                    return;
+                    continue;
                 assignedLicensesToStorageLocation.Add(kvp.Key, (IList<ILicense>)list);
                 this.PrintLicenses((IEnumerable<ILicense>)assignedLicensesToStorageLocation.SelectMany<KeyValuePair<StorageLocation, IList<ILicense>>, ILicense>((Func<KeyValuePair<StorageLocation, IList<ILicense>>, IEnumerable<ILicense>>)(x => x.Value)), string.Format("Detected known assigned licenses at destination {0}. Listing:", (object)kvp.Key));
             }
@@ -390,7 +390,7 @@ namespace DaltaRen.Client.Device.Synchronization
 
             public int GetHashCode(ILicense license)
             {
-                return license.LicenseKey != null ? license.LicenseKey.GetHashCode() : ((object)license).GetHashCode();
+                return license.LicenseKey != null ? DaltaRen.Shared.Infrastructure.License.LicenseFormatter.GetFormattedCorrectedLicenseKey(license.LicenseKey).GetHashCode() : ((object)license).GetHashCode();
             }
         }
 

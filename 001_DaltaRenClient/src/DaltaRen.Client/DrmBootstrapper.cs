@@ -92,7 +92,7 @@ namespace DaltaRen.Client
 
             InitializeCryptographyAuthentication(drmIntegration);
 
-            InitializeRepository();
+            await InitializeRepository().ConfigureAwait(false);
 
             await InitializeInitializableObjectsAsync().ConfigureAwait(false);
 
@@ -156,14 +156,14 @@ namespace DaltaRen.Client
             return new DrmInitializationErrors(errorTracker.Errors);
         }
 
-        private static void InitializeRepository()
+        private static Task InitializeRepository()
         {
             var pathProvider = Container.GetExportedValue<IDrmPathProvider>();
             pathProvider.InitializeRepositoryFolder();
             var mutexCreator = Container.GetExportedValue<IMutexCreator>();
             DrmRepositoryMutex.MutexCreator = mutexCreator;
             var drmRepository = pathProvider.RepositoryDirectory;
-            DrmRepositoryMutex.InitializeAndAcquire(drmRepository);
+            return DrmRepositoryMutex.InitializeAndAcquire(drmRepository);
         }
 
         private static void AddAssembliesToCatalog(AggregateCatalog catalog)
@@ -354,7 +354,7 @@ namespace DaltaRen.Client
             private static bool _isAcquired;
             private static readonly AsyncLock SyncLock = new AsyncLock();
 
-            public static async void InitializeAndAcquire(string mutexName)
+            public static async Task InitializeAndAcquire(string mutexName)
             {
                 using (await SyncLock.LockAsync().ConfigureAwait(false))
                 {

@@ -23,8 +23,8 @@ namespace DaltaRen.Client.Cryptography.FNV1a
         {
             HashSizeValue = 256;
             _START = BigInteger.Parse("16F58E31C8A4BCFE2D4802D926B6E913F9F3B25F6D09F377235EFD7FFC1A9D2B", NumberStyles.AllowHexSpecifier);
-            _PRIME = BigInteger.Parse("01000000000000000000000000000000000000000000000163", NumberStyles.AllowHexSpecifier);
-            _BIG_INTEGER = BigInteger.Parse("0100000000000000000000000000000000000000000000000000000000000000", NumberStyles.AllowHexSpecifier);
+            _PRIME = BigInteger.Parse("01000000000000000000000000000000000000000163", NumberStyles.AllowHexSpecifier);
+            _BIG_INTEGER = BigInteger.Parse("010000000000000000000000000000000000000000000000000000000000000000", NumberStyles.AllowHexSpecifier);
             Initialize();
         }
 

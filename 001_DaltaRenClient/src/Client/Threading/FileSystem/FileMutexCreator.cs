@@ -103,12 +103,17 @@ namespace DaltaRen.Client.Threading.FileSystem
 
             this.m_logger.TraceFormat("Removing {0} from the acquired file locks.", disposing.Id);
 
-            if (!s_acquiredFileLockHandles.ContainsKey(key))
+            AsyncLocal<FileMutexHandle> acquired;
+            lock (s_acquiredFileLockHandles)
             {
-                return;
+                if (!s_acquiredFileLockHandles.ContainsKey(key))
+                {
+                    return;
+                }
+
+                acquired = s_acquiredFileLockHandles[key];
             }
 
-            var acquired = s_acquiredFileLockHandles[key];
             if (acquired.Value == null)
             {
                 this.m_logger.Trace("Disposable already removed.");
@@ -134,7 +139,13 @@ namespace DaltaRen.Client.Threading.FileSystem
         private bool TryGetExistingFileLockHandle(string key, out FileMutexHandle existingFileLockHandle)
         {
             existingFileLockHandle = null;
-            var canBeFound = s_acquiredFileLockHandles.TryGetValue(key, out var tmp);
+            AsyncLocal<FileMutexHandle> tmp;
+            bool canBeFound;
+            lock (s_acquiredFileLockHandles)
+            {
+                canBeFound = s_acquiredFileLockHandles.TryGetValue(key, out tmp);
+            }
+
             if ((!canBeFound) || (tmp is null))
             {
                 return false;
