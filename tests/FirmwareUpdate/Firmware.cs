@@ -30,12 +30,12 @@ namespace Security.Tests.FirmwareUpdate
         public static SimulatedController NewController(int stepMilliseconds = 40) =>
             new SimulatedController(Path.Combine(Path.GetTempPath(), "controller-" + Guid.NewGuid()), TimeSpan.FromMilliseconds(stepMilliseconds));
 
-        /// <summary>A package zip holding the control file and a firmware image; a damaged image fails its signature.</summary>
+        /// <summary>A package zip holding the control file and a firmware image; a damaged image, of the same size, fails its signature.</summary>
         public static MemoryStream Package(bool damaged = false)
         {
             var payload = "firmware payload\n";
             var hash = string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(payload)).Select(b => b.ToString("x2")));
-            var image = "FIRMWARE 750-8202 03.06.00(16) " + hash + "\n" + (damaged ? "damaged " + payload : payload);
+            var image = "FIRMWARE 750-8202 03.06.00(16) " + hash + "\n" + (damaged ? payload.ToUpperInvariant() : payload);
             var package = new MemoryStream();
             using (var archive = new ZipArchive(package, ZipArchiveMode.Create, true))
             {

@@ -46,6 +46,7 @@ namespace Security.Tests.FirmwareUpdate
         [Fact]
         public void A_damaged_image_fails_the_update_with_its_error()
         {
+            Assert.True(PrepareAndDownload(false));
             Assert.True(PrepareAndDownload(true));
             Assert.False(_sequence.Update(CancellationToken.None, CancellationToken.None));
 
@@ -53,6 +54,19 @@ namespace Security.Tests.FirmwareUpdate
             Assert.Equal(SequenceError.UpdateFailed, error.SequenceError);
             Assert.Equal(UpdateError.SignatureMismatch, error.UpdateError);
             Assert.Equal("03.05.10(15)", InstalledFirmware());
+        }
+
+        [Fact]
+        public void A_revert_late_in_the_update_is_given_the_whole_error_timeout()
+        {
+            var polls = 0;
+            var controller = new ScriptedController(command => !command.Contains("fwupdate status") ? "\n0\n"
+                : "{\"status\":\"" + (++polls < 20 ? "update started" : polls < 22 ? "revert" : "error") + "\",\"percent\":0,\"errcode\":0,\"info\":\"\"}\n0\n");
+            var sequence = new FirmwareUpdateSequence(controller, new FirmwareUpdateTiming(TimeSpan.FromMilliseconds(10), errorTimeout: TimeSpan.FromMilliseconds(100)));
+            sequence.Progress += (sender, e) => _progress.Add(e);
+
+            Assert.False(sequence.Update(CancellationToken.None, CancellationToken.None));
+            Assert.Equal(SequenceError.UpdateFailed, Assert.Single(_progress, e => e.InfoType == ProgressType.Error).ErrorInfo.SequenceError);
         }
 
         [Fact]

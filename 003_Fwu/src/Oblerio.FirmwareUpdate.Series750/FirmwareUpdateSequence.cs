@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Oblerio.FirmwareUpdate.Series750.Interfaces;
 using Oblerio.FirmwareUpdate.Series750.UpdatePackage;
+using Oblerio.FirmwareUpdate.Series750.UpdatePackage.ControlFile;
 
 namespace Oblerio.FirmwareUpdate.Series750
 {
@@ -62,6 +63,7 @@ namespace Oblerio.FirmwareUpdate.Series750
                     case FirmwareUpdateDeviceState.Unconfirmed:
                     case FirmwareUpdateDeviceState.UpdateStarted:
                     case FirmwareUpdateDeviceState.Confirmed:
+                    case FirmwareUpdateDeviceState.Reverting:
                         connection.Dispose();
                         status = CancelUpdateAndWait(fwu, status.Status == FirmwareUpdateDeviceState.Reverting, waitCancellationToken);
                         connection = Controller.UseConnection();
@@ -185,7 +187,8 @@ namespace Oblerio.FirmwareUpdate.Series750
                 {
                     foreach (var assocFile in updatePackage.GetAssociatedFiles())
                     {
-                        using (var upd = CacheStream(assocFile.Name, updatePackage.GetFileStream(assocFile)))
+                        using (var fileStream = updatePackage.GetFileStream(assocFile))
+                        using (var upd = CacheStream(assocFile, fileStream))
                         {
                             if (!Controller.UploadFile(upd, assocFile.TargetPath, cancellationToken))
                             {
@@ -290,7 +293,7 @@ namespace Oblerio.FirmwareUpdate.Series750
                         {
                             finishing = true;
                             timeout = Timing.ErrorTimeout.TotalMilliseconds;
-                            stopwatch.Start();
+                            stopwatch.Restart();
                         }
                         else if (finishing)
                         {
@@ -470,13 +473,13 @@ namespace Oblerio.FirmwareUpdate.Series750
             if (Progress != null) { Progress(this, new ProgressEventArgs(state)); }
         }
 
-        private Stream CacheStream(string path, Stream input)
+        private Stream CacheStream(AssociatedFile file, Stream input)
         {
             lock (CacheLock)
             {
-                if (_cachedFile == null || _cachedFile.Path != path || _cachedFile.Size != input.Length)
+                if (_cachedFile == null || _cachedFile.File != file || _cachedFile.Size != input.Length)
                 {
-                    _cachedFile = new CachedFile(input, path);
+                    _cachedFile = new CachedFile(input, file);
                 }
                 return new MemoryStream(_cachedFile.Contents);
             }
@@ -484,11 +487,11 @@ namespace Oblerio.FirmwareUpdate.Series750
 
         private class CachedFile
         {
-            public string Path { get; private set; }
+            public AssociatedFile File { get; private set; }
             public int Size { get; private set; }
-            public CachedFile(Stream input, string path)
+            public CachedFile(Stream input, AssociatedFile file)
             {
-                Path = path;
+                File = file;
                 Size = (int)input.Length;
                 Contents = new byte[Size];
                 var offset = 0;

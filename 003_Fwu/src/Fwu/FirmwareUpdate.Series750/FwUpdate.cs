@@ -248,6 +248,10 @@ namespace Oblerio.FirmwareUpdate.Series750
             {
                 remains = string.Join("\n", splittedLines.Take(splittedLines.Length - 1));
             }
+            else
+            {
+                remains = string.Empty;
+            }
 
             return exitCode;
         }

@@ -131,7 +131,7 @@ namespace Oblerio.FirmwareUpdate.Series750
                 var sshResultStringLines = sshResultString.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                 var exitCode = sshResultStringLines.Last().Trim();
-                var result = sshResultStringLines[0];
+                var result = sshResultStringLines.Length > 1 ? sshResultStringLines[0] : string.Empty;
 
                 return new SingleLineExecutionResult(exitCode, result);
             }
