@@ -67,8 +67,8 @@ namespace Oblerio.FirmwareUpdate.Series750
         {
             try
             {
-                var o = new FwUpdate(_getControllerFunc(), CancellationToken.None, _queryTimeout, _minPollInterval);
-                var retVal = CreateDeviceStateInfoFromFirmwareUpdateStatus(o.QueryStatus());
+                var fwUpdate = new FwUpdate(_getControllerFunc(), CancellationToken.None, _queryTimeout, _minPollInterval);
+                var retVal = CreateDeviceStateInfoFromFirmwareUpdateStatus(fwUpdate.QueryStatus());
 
                 LogDebug($"DiagnosticInfo (DiagState/DeviceState) - {retVal.DiagnosticsState}/{retVal.DeviceState}");
                 return retVal;

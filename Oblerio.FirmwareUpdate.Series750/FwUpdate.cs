@@ -203,7 +203,7 @@ namespace Oblerio.FirmwareUpdate.Series750
                 var sshOutput = Controller.ExecuteSecureShellCommand(completeCommand, timeout);
 
                 int? exitCode = GetExitCode(sshOutput, out sshOutput);
-                int returnValue = exitCode ?? -1000;
+                int returnValue = exitCode ?? (int)Interfaces.ConfigToolError.Timeout;
 
                 output = sshOutput;
                 if (returnValue == 1)
