@@ -6,6 +6,6 @@ namespace DaltaRen.Client.Device.Communication
 {
     internal interface IDeviceOperationWrapperFactory
     {
-        Task<IDeviceOperationWrapper> CreateDeviceOperationWrapperAsync(Guid applicationId);
+        Task<IDeviceOperationWrapper> CreateDeviceOperationWrapperAsync(Guid deviceId);
     }
 }

@@ -170,8 +170,7 @@ namespace DaltaRen.Client.Device.Licensing
             using (await LockForeignAssignTransactionAsync().ConfigureAwait(false))
             {
                 var assignableLicenses = _assignmentValidator.FilterAssignableLicenses(licenses);
-                IDemandLicenseAssignResult[] result = _assignWorkflow.SmartAssignLicensesToDemands(licenseDemands, assignableLicenses, _assignmentManagerTransaction).ToArray();
-                return result;
+                return _assignWorkflow.SmartAssignLicensesToDemands(licenseDemands, assignableLicenses, _assignmentManagerTransaction).ToArray();
             }
         }
 

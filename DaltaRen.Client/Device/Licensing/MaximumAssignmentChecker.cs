@@ -14,15 +14,15 @@ namespace DaltaRen.Client.Device.Licensing
             if (deviceLicenseDemandInfo?.LicenseDemands == null) return false;
 
             var count = 0;
-            foreach (var ennLicenseDemand in deviceLicenseDemandInfo.LicenseDemands)
+            foreach (var licenseDemand in deviceLicenseDemandInfo.LicenseDemands)
             {
-                if (ennLicenseDemand.IsFactoryCovered)
+                if (licenseDemand.IsFactoryCovered)
                 {
-                    count += GetFactoryCoverageCount(ennLicenseDemand);
+                    count += GetFactoryCoverageCount(licenseDemand);
                 }
-                else if (ennLicenseDemand.LicensesAssignments != null)
+                else if (licenseDemand.LicensesAssignments != null)
                 {
-                    count += ennLicenseDemand.LicensesAssignments.Count;
+                    count += licenseDemand.LicensesAssignments.Count;
                 }
 
                 if (count >= 10)
@@ -31,15 +31,15 @@ namespace DaltaRen.Client.Device.Licensing
             return false;
         }
 
-        private static int GetFactoryCoverageCount(ILicenseDemand ennLicenseDemand)
+        private static int GetFactoryCoverageCount(ILicenseDemand licenseDemand)
 		{
-            if (ennLicenseDemand.LicensesAssignments == null || !ennLicenseDemand.LicensesAssignments.Any())
+            if (licenseDemand.LicensesAssignments == null || !licenseDemand.LicensesAssignments.Any())
                 return 1;
 
-            if (ennLicenseDemand.LicensesAssignments.Count == 1)
+            if (licenseDemand.LicensesAssignments.Count == 1)
                 return 1;
 
-            return ennLicenseDemand.LicensesAssignments.Count;
+            return licenseDemand.LicensesAssignments.Count;
         }
     }
 }

@@ -88,7 +88,7 @@ namespace DaltaRen.Client.Device.Synchronization
           IDeviceOperationWrapper deviceOperationWrapper)
         {
             StorageLocation storageToApply = deviceLicensesAdjustment.Storage;
-            if (storageToApply != 0)
+            if (storageToApply != StorageLocation.None)
                 return storageToApply;
             IReadOnlyCollection<StorageLocation> supportedStorageLocations = deviceOperationWrapper.DeviceLicensingInfo.SupportedStorageLocations;
             if (supportedStorageLocations.Contains<StorageLocation>(StorageLocation.Nonvolatile))
@@ -96,7 +96,7 @@ namespace DaltaRen.Client.Device.Synchronization
             else if (supportedStorageLocations.Contains<StorageLocation>(StorageLocation.Volatile))
                 storageToApply = StorageLocation.Volatile;
             else
-                throw new StorageNotSupportedException(deviceOperationWrapper.DeviceLicensingInfo.DeviceId, StorageLocation.None, (string)null);
+                throw new StorageNotSupportedException(deviceOperationWrapper.DeviceLicensingInfo.DeviceId, StorageLocation.None, null);
             return storageToApply;
         }
 
@@ -110,7 +110,7 @@ namespace DaltaRen.Client.Device.Synchronization
                 return new List<ILicense>();
             }
             StorageLocation targetStorage = deviceLicensesAdjustment.Storage;
-            return deviceOperationWrapper.DeviceSideLicenses.Where<KeyValuePair<StorageLocation, List<ILicense>>>((Func<KeyValuePair<StorageLocation, List<ILicense>>, bool>)(x => x.Key != targetStorage)).SelectMany<KeyValuePair<StorageLocation, List<ILicense>>, ILicense>((Func<KeyValuePair<StorageLocation, List<ILicense>>, IEnumerable<ILicense>>)(x => x.Value)).Where<ILicense>((Func<ILicense, bool>)(x => x.ArticleInfo.Transferable)).ToList<ILicense>();
+            return deviceOperationWrapper.DeviceSideLicenses.Where<KeyValuePair<StorageLocation, List<ILicense>>>(x => x.Key != targetStorage).SelectMany<KeyValuePair<StorageLocation, List<ILicense>>, ILicense>(x => x.Value).Where<ILicense>(x => x.ArticleInfo.Transferable).ToList<ILicense>();
         }
 
         private async Task AssignLicensesAsync(
@@ -119,9 +119,9 @@ namespace DaltaRen.Client.Device.Synchronization
           IDeviceOperationWrapper deviceOperationWrapper)
         {
             this.LogKnownAssignedLicenses(deviceLicensesAdjustment, deviceOperationWrapper);
-            List<ILicense> flattendAssignedLicenses = new List<ILicense>(deviceLicensesAdjustment.LicensesToAssign.Where<ILicense>((Func<ILicense, bool>)(x => !deviceOperationWrapper.DeviceLicensingInfo.Licenses.Contains<ILicense>(x, this.licenseComparer))));
+            List<ILicense> flattendAssignedLicenses = new List<ILicense>(deviceLicensesAdjustment.LicensesToAssign.Where<ILicense>(x => !deviceOperationWrapper.DeviceLicensingInfo.Licenses.Contains<ILicense>(x, this.licenseComparer)));
             StorageLocation actualStorage = UploadDownloadManager.GetTargetStorageLocation(deviceLicensesAdjustment, deviceOperationWrapper);
-            this.PrintLicenses((IEnumerable<ILicense>)flattendAssignedLicenses, string.Format("License to assign on storage {0}. Listing:", (object)actualStorage));
+            this.PrintLicenses(flattendAssignedLicenses, string.Format("License to assign on storage {0}. Listing:", actualStorage));
             await this.ReTryLogicAsync(flattendAssignedLicenses, actualStorage, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.WriteLicensesToDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyAssignedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RewriteLicensesAsync)).ConfigureAwait(false);
             await this.licenseStatusUpdater.UpdateAssignedLicensesAsync(deviceOperationWrapper.DeviceLicensingInfo, actualStorage, flattendAssignedLicenses).ConfigureAwait(false);
         }
@@ -150,14 +150,14 @@ namespace DaltaRen.Client.Device.Synchronization
           IDeviceOperationWrapper deviceOperationWrapper)
         {
             List<RemovedLicenseResult> licencesToDecide = this.DetermineInitialRemovalDecisions(deviceLicensesAdjustment, deviceOperationWrapper);
-            List<ILicense> licensesToAlso = licencesToDecide.Where<RemovedLicenseResult>((Func<RemovedLicenseResult, bool>)(x => x.GetIsInDeviceStorage() && x.GetLicense().ArticleInfo.Transferable)).Select<RemovedLicenseResult, ILicense>((Func<RemovedLicenseResult, ILicense>)(x => x.GetLicense())).ToList<ILicense>();
-            deviceLicensesAdjustment.LicensesToRemove.RemoveLicenses((Func<ILicense, bool>)(x => !licensesToAlso.Contains<ILicense>(x, this.licenseComparer)));
-            if (licensesToAlso.Any<ILicense>())
+            List<ILicense> licensesToRemove = licencesToDecide.Where<RemovedLicenseResult>(x => x.GetIsInDeviceStorage() && x.GetLicense().ArticleInfo.Transferable).Select<RemovedLicenseResult, ILicense>(x => x.GetLicense()).ToList<ILicense>();
+            deviceLicensesAdjustment.LicensesToRemove.RemoveLicenses(x => !licensesToRemove.Contains<ILicense>(x, this.licenseComparer));
+            if (licensesToRemove.Any<ILicense>())
             {
-                this.PrintLicenses((IEnumerable<ILicense>)licensesToAlso, "Called licenses to remove:");
-                await this.ReTryLogicAsync(licensesToAlso, StorageLocation.None, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.RemoveLicensesFromDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyRemovedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RepeatLicenseRemovalAsync)).ConfigureAwait(false);
+                this.PrintLicenses(licensesToRemove, "Called licenses to remove:");
+                await this.ReTryLogicAsync(licensesToRemove, StorageLocation.None, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.RemoveLicensesFromDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyRemovedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RepeatLicenseRemovalAsync)).ConfigureAwait(false);
             }
-            foreach (IGrouping<StorageLocation, RemovedLicenseResult> storageLocation in licencesToDecide.GroupBy<RemovedLicenseResult, StorageLocation>((Func<RemovedLicenseResult, StorageLocation>)(x => x.GetStorage())))
+            foreach (IGrouping<StorageLocation, RemovedLicenseResult> storageLocation in licencesToDecide.GroupBy<RemovedLicenseResult, StorageLocation>(x => x.GetStorage()))
             {
                 licenseStatusUpdater.UpdateRemovedOrNotOnDeviceLicenses(
                     deviceOperationWrapper.DeviceLicensingInfo,
@@ -174,23 +174,23 @@ namespace DaltaRen.Client.Device.Synchronization
             List<ILicense> licensesNotOnDevice = new List<ILicense>();
             foreach (ILicense license in deviceLicensesAdjustment.LicensesToRemove)
             {
-                bool flag = false;
+                bool isInDeviceStorage = false;
                 foreach (KeyValuePair<StorageLocation, List<ILicense>> deviceSideLicense in deviceOperationWrapper.DeviceSideLicenses)
                 {
                     if (deviceSideLicense.Value.Contains<ILicense>(license, this.licenseComparer))
                     {
-                        flag = true;
+                        isInDeviceStorage = true;
                         initialRemovalDecisions.Add(new RemovedLicenseResult(true, deviceSideLicense.Key, license));
                         break;
                     }
                 }
-                if (!flag)
+                if (!isInDeviceStorage)
                 {
                     initialRemovalDecisions.Add(new RemovedLicenseResult(false, StorageLocation.None, license));
                     licensesNotOnDevice.Add(license);
                 }
             }
-            this.PrintLicenses((IEnumerable<ILicense>)licensesNotOnDevice, "License not on device detected. Listing:");
+            this.PrintLicenses(licensesNotOnDevice, "License not on device detected. Listing:");
             return initialRemovalDecisions;
         }
 
@@ -202,11 +202,11 @@ namespace DaltaRen.Client.Device.Synchronization
             foreach (KeyValuePair<StorageLocation, List<ILicense>> deviceSideLicense in deviceOperationWrapper.DeviceSideLicenses)
             {
                 KeyValuePair<StorageLocation, List<ILicense>> kvp = deviceSideLicense;
-                List<ILicense> list = deviceLicensesAdjustment.LicensesToAssign.Where<ILicense>((Func<ILicense, bool>)(x => kvp.Value.Contains<ILicense>(x, this.licenseComparer))).ToList<ILicense>();
+                List<ILicense> list = deviceLicensesAdjustment.LicensesToAssign.Where<ILicense>(x => kvp.Value.Contains<ILicense>(x, this.licenseComparer)).ToList<ILicense>();
                 if (!list.Any<ILicense>())
                     continue;
-                assignedLicensesToStorageLocation.Add(kvp.Key, (IList<ILicense>)list);
-                this.PrintLicenses((IEnumerable<ILicense>)assignedLicensesToStorageLocation.SelectMany<KeyValuePair<StorageLocation, IList<ILicense>>, ILicense>((Func<KeyValuePair<StorageLocation, IList<ILicense>>, IEnumerable<ILicense>>)(x => x.Value)), string.Format("Detected known assigned licenses at destination {0}. Listing:", (object)kvp.Key));
+                assignedLicensesToStorageLocation.Add(kvp.Key, list);
+                this.PrintLicenses(assignedLicensesToStorageLocation.SelectMany<KeyValuePair<StorageLocation, IList<ILicense>>, ILicense>(x => x.Value), string.Format("Detected known assigned licenses at destination {0}. Listing:", kvp.Key));
             }
         }
 
@@ -228,7 +228,7 @@ namespace DaltaRen.Client.Device.Synchronization
             {
                 foreach (KeyValuePair<StorageLocation, List<ILicense>> kvp in failedResult.GetLicensesPerStorageLocation())
                     await deviceOperationWrapper.WriteLicensesToDeviceAsync(kvp.Value, kvp.Key).ConfigureAwait(false);
-                await deviceOperationWrapper.RemoveLicensesFromDeviceAsync(failedResult.GetLicensesPerStorageLocation().SelectMany<KeyValuePair<StorageLocation, List<ILicense>>, ILicense>((Func<KeyValuePair<StorageLocation, List<ILicense>>, IEnumerable<ILicense>>)(x => x.Value))).ConfigureAwait(false);
+                await deviceOperationWrapper.RemoveLicensesFromDeviceAsync(failedResult.GetLicensesPerStorageLocation().SelectMany<KeyValuePair<StorageLocation, List<ILicense>>, ILicense>(x => x.Value)).ConfigureAwait(false);
             }
             catch (DeviceCommunicationException)
             {
@@ -260,15 +260,15 @@ namespace DaltaRen.Client.Device.Synchronization
                     {
                         this.logger.WarnFormat("Device could not process the last point. Returning now! Error code: {0}", new object[1]
                         {
-                            (object) deviceLicensesActionResult.GetErrorMessage()
+                            deviceLicensesActionResult.GetErrorMessage()
                         });
                         throw new DeviceLicenseOperationException(deviceOperationWrapper.DeviceLicensingInfo.DeviceId, deviceLicensesActionResult.GetErrorMessage());
                     }
                     this.logger.WarnFormat("Retry #{0}", new object[1]
                     {
-                        (object) deviceLicensesActionResult.GetErrorMessage()
+                        deviceLicensesActionResult.GetErrorMessage()
                     });
-                    await Task.Factory.StartNew((Action)(() => Thread.Sleep(retrySettings.Delay))).ConfigureAwait(false);
+                    await Task.Factory.StartNew(() => Thread.Sleep(retrySettings.Delay)).ConfigureAwait(false);
                     await recoveryOperation(deviceLicensesActionResult, storageLocation, deviceOperationWrapper).ConfigureAwait(false);
                     retry = true;
                     --runs;
@@ -286,13 +286,13 @@ namespace DaltaRen.Client.Device.Synchronization
             SortedLicenses result = new SortedLicenses();
             foreach (ILicense license in licensesToUpload)
             {
-                if (!this.licenseHelper.IsRuntimeEvaluationExtensionLicense(license.ArticleNumber) && deviceOperationWrapper.DeviceLicensingInfo.Licenses.FirstOrDefault<ILicense>((Func<ILicense, bool>)(x => this.licenseComparer.Equals(x, license))) == null)
+                if (!this.licenseHelper.IsRuntimeEvaluationExtensionLicense(license.ArticleNumber) && deviceOperationWrapper.DeviceLicensingInfo.Licenses.FirstOrDefault<ILicense>(x => this.licenseComparer.Equals(x, license)) == null)
                     result.GetLicenses().Add(license);
             }
             if (!result.GetLicenses().Any<ILicense>())
                 return result;
             result.SetHasFailed(true);
-            result.SetErrorMessage(string.Format("Device {0} did not report all assigned licenses", (object)deviceOperationWrapper.DeviceLicensingInfo.DeviceId));
+            result.SetErrorMessage(string.Format("Device {0} did not report all assigned licenses", deviceOperationWrapper.DeviceLicensingInfo.DeviceId));
             return result;
         }
 
@@ -305,14 +305,14 @@ namespace DaltaRen.Client.Device.Synchronization
             SortedLicenses result = new SortedLicenses();
             foreach (KeyValuePair<StorageLocation, List<ILicense>> deviceSideLicense in deviceOperationWrapper.DeviceSideLicenses)
             {
-                List<ILicense> list = deviceSideLicense.Value.Intersect<ILicense>((IEnumerable<ILicense>)licensesToRemove, this.licenseComparer).Where<ILicense>((Func<ILicense, bool>)(x => x.ArticleInfo.Transferable)).ToList<ILicense>();
+                List<ILicense> list = deviceSideLicense.Value.Intersect<ILicense>(licensesToRemove, this.licenseComparer).Where<ILicense>(x => x.ArticleInfo.Transferable).ToList<ILicense>();
                 if (list.Any<ILicense>())
                     result.GetLicensesPerStorageLocation().Add(deviceSideLicense.Key, list);
             }
             if (!result.GetLicensesPerStorageLocation().Any<KeyValuePair<StorageLocation, List<ILicense>>>())
                 return result;
             result.SetHasFailed(true);
-            result.SetErrorMessage(string.Format("Device {0} did not return any licenses transferable by client", (object)deviceOperationWrapper.DeviceLicensingInfo.DeviceId));
+            result.SetErrorMessage(string.Format("Device {0} did not return any licenses transferable by client", deviceOperationWrapper.DeviceLicensingInfo.DeviceId));
             return result;
         }
 
@@ -329,15 +329,15 @@ namespace DaltaRen.Client.Device.Synchronization
             }
             try
             {
-                this.PrintLicenses((IEnumerable<ILicense>)licensesToMove, "Internal license movement initiated. These licenses are about to be moved:");
-                await this.ReTryLogicAsync(new List<ILicense>((IEnumerable<ILicense>)licensesToMove), StorageLocation.None, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.RemoveLicensesFromDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyRemovedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RepeatLicenseRemovalAsync)).ConfigureAwait(false);
+                this.PrintLicenses(licensesToMove, "Internal license movement initiated. These licenses are about to be moved:");
+                await this.ReTryLogicAsync(new List<ILicense>(licensesToMove), StorageLocation.None, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.RemoveLicensesFromDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyRemovedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RepeatLicenseRemovalAsync)).ConfigureAwait(false);
                 licenseStatusUpdater.UpdateRemovedOrNotOnDeviceLicenses(deviceOperationWrapper.DeviceLicensingInfo, deviceLicensesAdjustment.Storage == StorageLocation.Volatile ? StorageLocation.Nonvolatile : StorageLocation.Volatile, licensesToMove);
-                await this.ReTryLogicAsync(new List<ILicense>((IEnumerable<ILicense>)licensesToMove), deviceLicensesAdjustment.Storage, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.WriteLicensesToDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyAssignedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RewriteLicensesAsync)).ConfigureAwait(false);
+                await this.ReTryLogicAsync(new List<ILicense>(licensesToMove), deviceLicensesAdjustment.Storage, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.WriteLicensesToDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyAssignedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RewriteLicensesAsync)).ConfigureAwait(false);
                 await this.licenseStatusUpdater.UpdateAssignedLicensesAsync(deviceOperationWrapper.DeviceLicensingInfo, deviceLicensesAdjustment.Storage, licensesToMove).ConfigureAwait(false);
             }
             catch (DeviceLicenseOperationException ex)
             {
-                throw new DeviceLicenseOperationException(ex.DeviceId, string.Concat("Internal license movement failed (", ex.Message, ")"), (Exception)ex);
+                throw new DeviceLicenseOperationException(ex.DeviceId, string.Concat("Internal license movement failed (", ex.Message, ")"), ex);
             }
         }
 
@@ -390,7 +390,7 @@ namespace DaltaRen.Client.Device.Synchronization
 
             public int GetHashCode(ILicense license)
             {
-                return license.LicenseKey != null ? DaltaRen.Shared.Infrastructure.License.LicenseFormatter.GetFormattedCorrectedLicenseKey(license.LicenseKey).GetHashCode() : ((object)license).GetHashCode();
+                return license.LicenseKey != null ? DaltaRen.Shared.Infrastructure.License.LicenseFormatter.GetFormattedCorrectedLicenseKey(license.LicenseKey).GetHashCode() : license.GetHashCode();
             }
         }
 

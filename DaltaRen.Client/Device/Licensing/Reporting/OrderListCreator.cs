@@ -88,7 +88,7 @@ namespace DaltaRen.Client.Device.Licensing.Reporting
             }
         }
 
-        private static IEnumerable<LicenseOrderEntry> GetLicenses(IEnumerable<LicenseOrderArticleInfo> licenses, IDeviceLicenseDemandInfo device, ILicenseDemand findLicense, CultureInfo culture, int previousCount)
+        private static IEnumerable<LicenseOrderEntry> GetLicenses(IEnumerable<LicenseOrderArticleInfo> licenses, IDeviceLicenseDemandInfo device, ILicenseDemand licenseDemand, CultureInfo culture, int previousCount)
         {
             var licenseOrderEntries = new List<LicenseOrderEntry>();
             foreach (var license in licenses)
@@ -101,8 +101,8 @@ namespace DaltaRen.Client.Device.Licensing.Reporting
                     DeviceType = device.DeviceType,
                     ArticleNumber = license.Article.ArticleNumber,
                     ArticleDescription = license.Article.ArticleNumber == licenseArticleDescription ? string.Empty : licenseArticleDescription,
-                    AmountOfArticles = findLicense.DemandType == LicenseDemandType.OptionalDiscourage ? 0 : license.Amount,
-                    Optional = findLicense.DemandType == LicenseDemandType.OptionalDiscourage
+                    AmountOfArticles = licenseDemand.DemandType == LicenseDemandType.OptionalDiscourage ? 0 : license.Amount,
+                    Optional = licenseDemand.DemandType == LicenseDemandType.OptionalDiscourage
                         ? LocalizationResourcesHelper.GetLocalizedText(@"OrderListMessageOptional", culture)
                         : LocalizationResourcesHelper.GetLocalizedText(@"OrderListMessageMandatory", culture),
                 });

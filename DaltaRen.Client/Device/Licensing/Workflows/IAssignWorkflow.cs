@@ -20,7 +20,7 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
 
         IReadOnlyCollection<IDemandLicenseAssignResult> SmartAssignLicensesToDemands(
             IEnumerable<ILicenseDemand> demands,
-            IEnumerable<ILicense> license,
+            IEnumerable<ILicense> licenses,
             AssignmentManagerTransaction currentTransaction);
 
         DeviceLicenseAssignResult CreateDeviceLicenseAssignResult(

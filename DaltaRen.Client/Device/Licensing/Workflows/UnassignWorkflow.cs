@@ -65,11 +65,9 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
 
 		private static bool AreEqualHardwareId(ILicense storedLicense, ILicense demandedLicense)
 		{
-			var isEqual = storedLicense == null ||
+			return storedLicense == null ||
 				String.IsNullOrEmpty(storedLicense.HardwareId) ||
 				storedLicense.HardwareId == demandedLicense.HardwareId;
-
-			return isEqual;
 		}
 
 		private IDemandLicenseUnassignResult Unassign(ILicenseDemand licenseDemand, IReadOnlyCollection<ILicenseAssignment> assignmentsToUnassign, AssignmentManagerTransaction transaction)

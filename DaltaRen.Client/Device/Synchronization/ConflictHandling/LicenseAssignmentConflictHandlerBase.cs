@@ -69,7 +69,7 @@ namespace DaltaRen.Client.Device.Synchronization.ConflictHandling
             deviceSynchronization.LicenseAssignmentConflicts.Remove(licenseAssignmentConflict);
         }
 
-        private static bool IsLicense(ILicense license, DeviceSynchronizationProcessInfo info)
+        private static bool IsLicenseToRemove(ILicense license, DeviceSynchronizationProcessInfo info)
         {
             return info.DeviceLicensesAdjustment.LicensesToRemove.Any(toRemove => toRemove.IsTheSameLicense(license.LicenseKey));
         }
@@ -79,9 +79,9 @@ namespace DaltaRen.Client.Device.Synchronization.ConflictHandling
             foreach (var deviceSynchronization in deviceSynchronizationProcesses)
             {
                 var conflictLicensesToAssign = GetNewAssignedLicensesConflict(deviceSynchronization)
-                    .Where(license => !IsLicense(license, deviceSynchronization)).ToList();
+                    .Where(license => !IsLicenseToRemove(license, deviceSynchronization)).ToList();
                 var deviceSideConflictLicenses = GetDeviceSideLicensesConflict(deviceSynchronization)
-                    .Where(license => !IsLicense(license, deviceSynchronization)).ToList();
+                    .Where(license => !IsLicenseToRemove(license, deviceSynchronization)).ToList();
 
                 if (!conflictLicensesToAssign.Any() && !deviceSideConflictLicenses.Any())
                 {

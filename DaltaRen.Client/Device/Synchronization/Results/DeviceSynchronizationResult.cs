@@ -17,7 +17,7 @@ internal class DeviceSynchronizationResult : IDeviceSynchronizationResult
 
     public DeviceSynchronizationResult(Guid deviceId, IDeviceLicensingInfo deviceLicensingInfo,
         object extendedFailedReason)
-        : this(deviceId, deviceLicensingInfo, null, (DeviceSynchronizationFailedReason)int.MaxValue, null)
+        : this(deviceId, deviceLicensingInfo, null, DeviceSynchronizationFailedReason.ExtendedFailedReason, null)
     {
         _extendedFailedReason = extendedFailedReason;
     }

@@ -13,39 +13,39 @@ internal class SynchronizationResultCreator : ISynchronizationResultCreator
         IEnumerable<DeviceSynchronizationProcessInfo> deviceSynchronizationProcessInfos)
     {
         return new SynchronizationResult(deviceSynchronizationProcessInfos
-            .Select(physicalDevicelicenseInfo =>
+            .Select(processInfo =>
             {
-                if (!physicalDevicelicenseInfo.IsSynchronizationFailed)
+                if (!processInfo.IsSynchronizationFailed)
                 {
-                    return new DeviceSynchronizationResult(physicalDevicelicenseInfo.DeviceId,
-                        physicalDevicelicenseInfo.PhysicalDeviceLicensingInfo);
+                    return new DeviceSynchronizationResult(processInfo.DeviceId,
+                        processInfo.PhysicalDeviceLicensingInfo);
                 }
 
-                if (physicalDevicelicenseInfo.FailedReason == DeviceSynchronizationFailedReason.CommunicationFailure)
+                if (processInfo.FailedReason == DeviceSynchronizationFailedReason.CommunicationFailure)
                 {
-                    return new DeviceSynchronizationResult(physicalDevicelicenseInfo.DeviceId,
-                        null, physicalDevicelicenseInfo.DeviceCommunicationException, physicalDevicelicenseInfo.FailedReason);
+                    return new DeviceSynchronizationResult(processInfo.DeviceId,
+                        null, processInfo.DeviceCommunicationException, processInfo.FailedReason);
                 }
 
-                if (physicalDevicelicenseInfo.FailedReason == DeviceSynchronizationFailedReason.LicenseAssignmentOverflow)
+                if (processInfo.FailedReason == DeviceSynchronizationFailedReason.LicenseAssignmentOverflow)
                 {
                     IReadOnlyCollection<ILicenseAssignmentConflict> unresolvedConflicts =
-                        physicalDevicelicenseInfo.LicenseAssignmentConflicts.Cast<ILicenseAssignmentConflict>().ToList().AsReadOnly();
-                    return new DeviceSynchronizationResult(physicalDevicelicenseInfo.DeviceId,
-                        physicalDevicelicenseInfo.PhysicalDeviceLicensingInfo,
-                        failedReason: physicalDevicelicenseInfo.FailedReason, unresolvedConflicts: unresolvedConflicts);
+                        processInfo.LicenseAssignmentConflicts.Cast<ILicenseAssignmentConflict>().ToList().AsReadOnly();
+                    return new DeviceSynchronizationResult(processInfo.DeviceId,
+                        processInfo.PhysicalDeviceLicensingInfo,
+                        failedReason: processInfo.FailedReason, unresolvedConflicts: unresolvedConflicts);
                 }
 
-                if (physicalDevicelicenseInfo.FailedReason == (DeviceSynchronizationFailedReason)int.MaxValue)
+                if (processInfo.FailedReason == DeviceSynchronizationFailedReason.ExtendedFailedReason)
                 {
-                    return new DeviceSynchronizationResult(physicalDevicelicenseInfo.DeviceId,
-                        physicalDevicelicenseInfo.PhysicalDeviceLicensingInfo,
-                        physicalDevicelicenseInfo.ExtendedFailedReason);
+                    return new DeviceSynchronizationResult(processInfo.DeviceId,
+                        processInfo.PhysicalDeviceLicensingInfo,
+                        processInfo.ExtendedFailedReason);
                 }
 
-                return new DeviceSynchronizationResult(physicalDevicelicenseInfo.DeviceId,
-                    physicalDevicelicenseInfo.PhysicalDeviceLicensingInfo,
-                    failedReason: physicalDevicelicenseInfo.FailedReason);
+                return new DeviceSynchronizationResult(processInfo.DeviceId,
+                    processInfo.PhysicalDeviceLicensingInfo,
+                    failedReason: processInfo.FailedReason);
             }).ToList().AsReadOnly());
     }
 }
