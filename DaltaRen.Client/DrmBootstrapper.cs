@@ -332,8 +332,7 @@ namespace DaltaRen.Client
         {
             var aggregateCatalog = new AggregateCatalog();
             AddAssembliesToCatalog(aggregateCatalog);
-            var mefContainer = new MefContainer(aggregateCatalog);
-            Container = mefContainer;
+            Container = new MefContainer(aggregateCatalog);
             RegisterIoAbstracts();
             InjectIntegrationDependencies(drmIntegration);
             InjectCoreDecryptionWorkflow();

@@ -17,7 +17,7 @@ namespace DaltaRen.Client.Composition
         public static void AddAssemblyCatalog<TContainedType>(this AggregateCatalog aggregateCatalog)
         {
             var assembly = typeof(TContainedType).Assembly;
-            bool alreadyContained = AssemblyCatalogIsAlreadlyRegistered(aggregateCatalog, assembly);
+            bool alreadyContained = AssemblyCatalogIsAlreadyRegistered(aggregateCatalog, assembly);
 
             if (alreadyContained)
             {
@@ -27,9 +27,9 @@ namespace DaltaRen.Client.Composition
             aggregateCatalog.Catalogs.Add(new AssemblyCatalog(typeof(TContainedType).Assembly));
         }
 
-        private static bool AssemblyCatalogIsAlreadlyRegistered(AggregateCatalog aggregateCatalog, global::System.Reflection.Assembly assemblyName)
+        private static bool AssemblyCatalogIsAlreadyRegistered(AggregateCatalog aggregateCatalog, global::System.Reflection.Assembly assembly)
         {
-            return aggregateCatalog.Catalogs.OfType<AssemblyCatalog>().Any(a => a.Assembly.Equals(assemblyName));
+            return aggregateCatalog.Catalogs.OfType<AssemblyCatalog>().Any(a => a.Assembly.Equals(assembly));
         }
     }
 }

@@ -32,10 +32,10 @@ namespace DaltaRen.Client.Composition
                 string currentFile = file;
                 try
                 {
-                     var aggregateCatalog = new AssemblyCatalog(currentFile);
-                     if (aggregateCatalog.Parts.Any())
+                     var assemblyCatalog = new AssemblyCatalog(currentFile);
+                     if (assemblyCatalog.Parts.Any())
                      {
-                         catalog.Catalogs.Add(aggregateCatalog);
+                         catalog.Catalogs.Add(assemblyCatalog);
                      }
                 }
                 catch (ReflectionTypeLoadException reflectionTypeLoadException)

@@ -85,10 +85,10 @@ namespace DaltaRen.Client.Cryptography
         /// </summary>
         public Byte[] Encrypt(String content, Byte[] keyBs)
         {
-            var content1 = DrmEncodingProvider.StringToBytes(content);
+            var contentBytes = DrmEncodingProvider.StringToBytes(content);
             var key = CreateFNV1a256Key(keyBs);
 
-            var aesResult = EncryptWithAes(content1, key, _IV);
+            var aesResult = EncryptWithAes(contentBytes, key, _IV);
 
             var result = aesResult.Concat(_IV);
 
@@ -118,9 +118,8 @@ namespace DaltaRen.Client.Cryptography
         private DeviceLicenseData[] ConvertToResult(String decrypted)
         {
             var convertedEntries = ConvertToRawString(decrypted);
-            Func<String, DeviceLicenseData> convert = ConvertEntry;
 
-            return convertedEntries.Select(convert).ToArray();
+            return convertedEntries.Select(ConvertEntry).ToArray();
         }
 
         private DeviceLicenseData ConvertEntry(String entry)
@@ -134,9 +133,7 @@ namespace DaltaRen.Client.Cryptography
 
             var customerName = entry.Length > 40 ? entry.Substring(40, entry.Length - 40) : String.Empty;
 
-            var result = new DeviceLicenseData(licenseKey, customerName);
-
-            return result;
+            return new DeviceLicenseData(licenseKey, customerName);
         }
 
         /// <summary>
@@ -185,9 +182,9 @@ namespace DaltaRen.Client.Cryptography
         /// <summary>
         /// Encrypt content with aes
         /// </summary>
-        private Byte[] EncryptWithAes(Byte[] content, Byte[] sha256, Byte[] iV)
+        private Byte[] EncryptWithAes(Byte[] content, Byte[] key, Byte[] iV)
         {
-            return _aesEncryptor.EncryptWithErrorLog(content, sha256, iV);
+            return _aesEncryptor.EncryptWithErrorLog(content, key, iV);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace DaltaRen.Client.Cryptography
             {
                 try
                 {
-                    return Read(() => FileToString(fileName));
+                    return RetryOnIOException(() => FileToString(fileName));
                 }
                 catch (Exception ex) when (!(ex is IOException))
                 {
@@ -28,13 +28,13 @@ namespace DaltaRen.Client.Cryptography
         {
             using (_mutexCreator.CreateMutex(fileName, true))
             {
-                return Read(() => FileToStrings(fileName));
+                return RetryOnIOException(() => FileToStrings(fileName));
             }
         }
 
-        private void Read(Action action)
+        private void RetryOnIOException(Action action)
         {
-            Read<object>(() =>
+            RetryOnIOException<object>(() =>
             {
                 action();
                 return null;

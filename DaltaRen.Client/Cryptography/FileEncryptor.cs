@@ -16,7 +16,7 @@ namespace DaltaRen.Client.Cryptography
     internal partial class FileEncryptor : IFileEncryptor
     {
         private readonly IOblerioKeyEncryptor _encryptor;
-        private readonly IFile _File;
+        private readonly IFile _file;
         private readonly IMutexCreator _mutexCreator;
         private readonly ILogger _logger;
         internal int RetryDelaySeconds = 1;
@@ -26,7 +26,7 @@ namespace DaltaRen.Client.Cryptography
         public FileEncryptor(IOblerioKeyEncryptor encryptor, IFile file, IMutexCreator mutexCreator, ILoggerFactory loggerFactory)
         {
             _encryptor = encryptor;
-            _File = file;
+            _file = file;
             _mutexCreator = mutexCreator;
             _logger = loggerFactory.GetLogger(typeof(FileEncryptor));
         }
@@ -37,7 +37,7 @@ namespace DaltaRen.Client.Cryptography
             {
                 try
                 {
-                    Read(() => WriteEnctyptedContentByLine(content, path));
+                    RetryOnIOException(() => WriteEncryptedContentByLine(content, path));
                 }
                 catch (Exception ex)
                 {
@@ -53,7 +53,7 @@ namespace DaltaRen.Client.Cryptography
             {  
                 try
                 {
-                    Read(() => WritenencryptedContent(line, path));
+                    RetryOnIOException(() => WriteEncryptedContent(line, path));
                 }
                 catch (Exception ex)
                 {
@@ -63,14 +63,14 @@ namespace DaltaRen.Client.Cryptography
             }
         }
 
-        private void WriteEnctyptedContentByLine(IEnumerable<string> strings, string path)
+        private void WriteEncryptedContentByLine(IEnumerable<string> strings, string path)
         {
-            if (_File.Exists(path))
+            if (_file.Exists(path))
             {
-                _File.RemoveAttributes(path, FileAttributes.ReadOnly | FileAttributes.Hidden);
+                _file.RemoveAttributes(path, FileAttributes.ReadOnly | FileAttributes.Hidden);
             }
 
-            using (var fileStream = _File.Open(path, FileMode.Append, FileAccess.Write, FileShare.None))
+            using (var fileStream = _file.Open(path, FileMode.Append, FileAccess.Write, FileShare.None))
             {
                 foreach (var current in strings)
                 {
@@ -85,14 +85,14 @@ namespace DaltaRen.Client.Cryptography
 
         private string FileToString(string path)
         {
-            var cryptContent = _File.ReadAllBytes(path);
+            var cryptContent = _file.ReadAllBytes(path);
 
             return _encryptor.DecryptToString(cryptContent);
         }
 
         private string[] FileToStrings(string path)
         {
-            var strings = _File.ReadAllLines(path);
+            var strings = _file.ReadAllLines(path);
 
             for(int i = 0; i < strings.Length; i++)
             {
@@ -102,19 +102,19 @@ namespace DaltaRen.Client.Cryptography
             return strings;
         }
 
-        private void WritenencryptedContent(string content, string filePath)
+        private void WriteEncryptedContent(string content, string filePath)
         {
             var encryptedContent = _encryptor.EncryptString(content);
 
-            if(_File.Exists(filePath))
+            if(_file.Exists(filePath))
             {
-                _File.RemoveAttributes(filePath, FileAttributes.ReadOnly | FileAttributes.Hidden);
+                _file.RemoveAttributes(filePath, FileAttributes.ReadOnly | FileAttributes.Hidden);
             }
             
-            _File.CreateOrOverwrittenFile(filePath, encryptedContent);
+            _file.CreateOrOverwrittenFile(filePath, encryptedContent);
         }
 
-        private TResult Read<TResult>(Func<TResult> function)
+        private TResult RetryOnIOException<TResult>(Func<TResult> function)
         {
             TResult result = default(TResult);
 

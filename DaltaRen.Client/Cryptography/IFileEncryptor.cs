@@ -9,7 +9,7 @@ namespace DaltaRen.Client.Cryptography
 
         string[] DecryptLineEncryptedData(string fileName);
 
-        void EncryptData(string fileName, string data);
+        void EncryptData(string data, string fileName);
 
         void EncryptDataByLine(IEnumerable<string> data, string fileName);
     }

@@ -14,10 +14,10 @@ namespace DaltaRen.Client.Cryptography
         
 
 
-        string DecryptFromBase64String(string salt);
+        string DecryptFromBase64String(string value);
 
 
-        string DecryptToString(byte[] encryptedSalt);
+        string DecryptToString(byte[] value);
 
         string DecryptToString(Stream stream);
     }

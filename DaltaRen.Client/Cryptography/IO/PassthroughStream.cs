@@ -29,8 +29,8 @@ namespace DaltaRen.Client.Cryptography.IO
 
         public override void Flush() => _stream.Flush();
 
-        public override long Seek(long offset, SeekOrigin orign)
-            => _stream.Seek(offset, orign);
+        public override long Seek(long offset, SeekOrigin origin)
+            => _stream.Seek(offset, origin);
 
         public override void SetLength(long value) => _stream.SetLength(value);
 

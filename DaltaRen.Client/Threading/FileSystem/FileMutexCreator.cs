@@ -139,19 +139,19 @@ namespace DaltaRen.Client.Threading.FileSystem
         private bool TryGetExistingFileLockHandle(string key, out FileMutexHandle existingFileLockHandle)
         {
             existingFileLockHandle = null;
-            AsyncLocal<FileMutexHandle> tmp;
+            AsyncLocal<FileMutexHandle> acquired;
             bool canBeFound;
             lock (s_acquiredFileLockHandles)
             {
-                canBeFound = s_acquiredFileLockHandles.TryGetValue(key, out tmp);
+                canBeFound = s_acquiredFileLockHandles.TryGetValue(key, out acquired);
             }
 
-            if ((!canBeFound) || (tmp is null))
+            if ((!canBeFound) || (acquired is null))
             {
                 return false;
             }
 
-            existingFileLockHandle = tmp.Value;
+            existingFileLockHandle = acquired.Value;
 
             if (existingFileLockHandle is null)
             {
@@ -162,7 +162,7 @@ namespace DaltaRen.Client.Threading.FileSystem
             {
                 this.m_logger.TraceFormat("Acquired {0} is disposed and thus removed.", key);
                 existingFileLockHandle = null;
-                tmp.Value = null;
+                acquired.Value = null;
                 return false;
             }
 

@@ -6,10 +6,10 @@ namespace DaltaRen.Client.Threading.FileSystem
     {
         Task<IFileMutexHandle> AcquireAccessAsync(
             string fileName,
-            int timeoutMilliseconds);
+            int timeoutSeconds);
 
         IFileMutexHandle AcquireAccess(
             string fileName,
-            int timeoutMilliseconds);
+            int timeoutSeconds);
     }
 }
