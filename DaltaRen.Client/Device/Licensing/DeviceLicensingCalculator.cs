@@ -36,7 +36,7 @@ namespace DaltaRen.Client.Device.Licensing
 
 			if (value != 0)
 			{
-				if (!licenseDemand.IsExpectedClass(LicenseClass.Price))
+				if (!licenseDemand.IsExpectedClass(LicenseClass.Flexible))
 				{
 					this.logger.TraceFormat("No priceclass license, returning {0}", 1);
 					return 1;

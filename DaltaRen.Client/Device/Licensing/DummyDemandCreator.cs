@@ -26,7 +26,7 @@ namespace DaltaRen.Client.Device.Licensing
 
 		public LicenseDemand CreateDummyLicenseDemand(IDeviceLicenseDemandInfo deviceLicenseDemandInfo, ILicenseArticle article)
 		{
-			var licenseClass = article.IsFlexible ? LicenseClass.Price : LicenseClass.Standard;
+			var licenseClass = article.IsFlexible ? LicenseClass.Flexible : LicenseClass.Explicit;
 			return new LicenseDemand(deviceLicenseDemandInfo, article.ArticleNumber, licenseClass, 0, LicenseDemandType.ExtraData, false, true);
 		}
 

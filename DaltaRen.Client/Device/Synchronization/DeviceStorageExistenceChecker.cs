@@ -22,7 +22,7 @@ namespace DaltaRen.Client.Device.Synchronization
         {
             switch (selected)
             {
-                case StorageLocation.Default:
+                case StorageLocation.Unknown:
                     {
                         var hasSupportedStorage = device.SupportedStorageLocations.Any();
                         if (!hasSupportedStorage)
@@ -32,8 +32,8 @@ namespace DaltaRen.Client.Device.Synchronization
 
                         return hasSupportedStorage;
                     }
-                case StorageLocation.Firmware:
-                case StorageLocation.Nand:
+                case StorageLocation.Device:
+                case StorageLocation.MemoryCard:
                     {
                         var storageExists = device.SupportedStorageLocations.Contains(selected);
                         if (storageExists)

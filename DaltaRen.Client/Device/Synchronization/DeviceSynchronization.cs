@@ -180,7 +180,7 @@ namespace DaltaRen.Client.Device.Synchronization
 				logger.InfoFormat("Conflict with license key = {0}, Device Id = {1}", 
 					licenseFormatter.GetMaskedLicenseKey(license.LicenseKey), processInfo.DeviceId);
 
-				processInfo.FailedReason = DeviceSynchronizationFailedReason.NotTransferableLicense;
+				processInfo.FailedReason = DeviceSynchronizationFailedReason.LicenseNotTransferable;
 				return false;
 			}
 
@@ -191,7 +191,7 @@ namespace DaltaRen.Client.Device.Synchronization
 		{
 			if (maximumLicenseAssignmentChecker.CheckIfExceedMaximumCount(processInfo))
 			{
-				processInfo.FailedReason = DeviceSynchronizationFailedReason.ExceedMaximumLicenseAssignment;
+				processInfo.FailedReason = DeviceSynchronizationFailedReason.ExceedMaximumLicenseCount;
 				return true;
 			}
 
@@ -204,7 +204,7 @@ namespace DaltaRen.Client.Device.Synchronization
 			    !deviceStorageExistenceChecker.IsSelectedStorageAvailable(processInfo.DeviceLicensesAdjustment.Storage,
 					processInfo.PhysicalDeviceLicensingInfo))
 			{
-				processInfo.FailedReason = DeviceSynchronizationFailedReason.NotEnoughStorage;
+				processInfo.FailedReason = DeviceSynchronizationFailedReason.StorageNotAvailable;
 				return true;
 			}
 
@@ -273,7 +273,7 @@ namespace DaltaRen.Client.Device.Synchronization
 			{
 				logger.WarnFormat("License Info reading failed = {0}", ex.Message);
 				result = new DeviceSynchronizationProcessInfo(deviceLicensesAdjustment,
-					DeviceSynchronizationFailedReason.LicenseFileIsInvalid);
+					DeviceSynchronizationFailedReason.LicenseReadingError);
 			}
 			catch (DeviceCommunicationException ex)
 			{
@@ -301,7 +301,7 @@ namespace DaltaRen.Client.Device.Synchronization
 			catch (StorageNotSupportedException ex)
 			{
 				logger.Warn(ex.Message);
-				synchronizationProcessInfo.FailedReason = DeviceSynchronizationFailedReason.NotEnoughStorage;
+				synchronizationProcessInfo.FailedReason = DeviceSynchronizationFailedReason.StorageNotAvailable;
 			}
 			catch (DeviceCommunicationException ex)
 			{

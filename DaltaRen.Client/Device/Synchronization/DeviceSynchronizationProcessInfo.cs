@@ -29,7 +29,7 @@ namespace DaltaRen.Client.Device.Synchronization
             _deviceId = deviceLicensesAdjustment.DeviceId;
             _deviceLicensesAdjustment = deviceLicensesAdjustment;
             DeviceCommunicationException = deviceCommunicationException;
-            FailedReason = DeviceSynchronizationFailedReason.OfflineDevice;
+            FailedReason = DeviceSynchronizationFailedReason.DeviceCommunicationException;
         }
 
         public DeviceSynchronizationProcessInfo(IDeviceLicensesAdjustment deviceLicensesAdjustment, DeviceSynchronizationFailedReason failedReason)
@@ -58,7 +58,7 @@ namespace DaltaRen.Client.Device.Synchronization
             set
             {
                 _deviceCommunicationException = value;
-                if (value != null) FailedReason = DeviceSynchronizationFailedReason.OfflineDevice;
+                if (value != null) FailedReason = DeviceSynchronizationFailedReason.DeviceCommunicationException;
             }
         }
 

@@ -78,11 +78,11 @@ namespace DaltaRen.Client.Device.Synchronization
         {
             var hardwareId = string.Empty;
 
-            if (storageLocation == StorageLocation.DEVICE)
+            if (storageLocation == StorageLocation.Device)
             {
                 hardwareId = deviceLicensingInfo.DeviceHardwareId;
             }
-            else if (storageLocation == StorageLocation.MEMORY_CARD)
+            else if (storageLocation == StorageLocation.MemoryCard)
             {
                 hardwareId = deviceLicensingInfo.MemoryCardHardwareId;
             }
@@ -154,7 +154,7 @@ namespace DaltaRen.Client.Device.Synchronization
                     continue;
                 }
 
-                var hardwareId = storageLocation == StorageLocation.DEVICE ? deviceLicensingInfo.DeviceHardwareId : deviceLicensingInfo.MemoryCardHardwareId;
+                var hardwareId = storageLocation == StorageLocation.Device ? deviceLicensingInfo.DeviceHardwareId : deviceLicensingInfo.MemoryCardHardwareId;
 
                 if (existingLicense.Status == LicenseStatus.AVAILABLE)
                 {
@@ -305,7 +305,7 @@ namespace DaltaRen.Client.Device.Synchronization
                 _logger.DebugFormat("Searching license '{0}'...", _licenseFormatter.GetMaskedLicenseKey(license.LicenseKey));
                 var existingLicense = allLicenses.FirstOrDefault(lm => lm.IsTheSameLicense(license.LicenseKey));
 
-                if (storageLocation == StorageLocation.NONE)
+                if (storageLocation == StorageLocation.Unknown)
                 {
                     if (CheckLicenseOnDevice(deviceLicensingInfo, license, existingLicense))
                     {

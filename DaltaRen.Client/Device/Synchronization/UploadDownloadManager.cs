@@ -88,15 +88,15 @@ namespace DaltaRen.Client.Device.Synchronization
           IDeviceOperationWrapper deviceOperationWrapper)
         {
             StorageLocation storageToApply = deviceLicensesAdjustment.Storage;
-            if (storageToApply != StorageLocation.None)
+            if (storageToApply != StorageLocation.Unknown)
                 return storageToApply;
             IReadOnlyCollection<StorageLocation> supportedStorageLocations = deviceOperationWrapper.DeviceLicensingInfo.SupportedStorageLocations;
-            if (supportedStorageLocations.Contains<StorageLocation>(StorageLocation.Nonvolatile))
-                storageToApply = StorageLocation.Nonvolatile;
-            else if (supportedStorageLocations.Contains<StorageLocation>(StorageLocation.Volatile))
-                storageToApply = StorageLocation.Volatile;
+            if (supportedStorageLocations.Contains<StorageLocation>(StorageLocation.Device))
+                storageToApply = StorageLocation.Device;
+            else if (supportedStorageLocations.Contains<StorageLocation>(StorageLocation.MemoryCard))
+                storageToApply = StorageLocation.MemoryCard;
             else
-                throw new StorageNotSupportedException(deviceOperationWrapper.DeviceLicensingInfo.DeviceId, StorageLocation.None, null);
+                throw new StorageNotSupportedException(deviceOperationWrapper.DeviceLicensingInfo.DeviceId, StorageLocation.Unknown, null);
             return storageToApply;
         }
 
@@ -104,7 +104,7 @@ namespace DaltaRen.Client.Device.Synchronization
           IDeviceLicensesAdjustment deviceLicensesAdjustment,
           IDeviceOperationWrapper deviceOperationWrapper)
         {
-            if (deviceLicensesAdjustment.Storage == StorageLocation.None)
+            if (deviceLicensesAdjustment.Storage == StorageLocation.Unknown)
             {
                 this.logger.Debug("Storage location is not set to nonvolatile or volatile. Empty list will be resolved.");
                 return new List<ILicense>();
@@ -155,7 +155,7 @@ namespace DaltaRen.Client.Device.Synchronization
             if (licensesToRemove.Any<ILicense>())
             {
                 this.PrintLicenses(licensesToRemove, "Called licenses to remove:");
-                await this.ReTryLogicAsync(licensesToRemove, StorageLocation.None, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.RemoveLicensesFromDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyRemovedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RepeatLicenseRemovalAsync)).ConfigureAwait(false);
+                await this.ReTryLogicAsync(licensesToRemove, StorageLocation.Unknown, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.RemoveLicensesFromDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyRemovedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RepeatLicenseRemovalAsync)).ConfigureAwait(false);
             }
             foreach (IGrouping<StorageLocation, RemovedLicenseResult> storageLocation in licencesToDecide.GroupBy<RemovedLicenseResult, StorageLocation>(x => x.GetStorage()))
             {
@@ -186,7 +186,7 @@ namespace DaltaRen.Client.Device.Synchronization
                 }
                 if (!isInDeviceStorage)
                 {
-                    initialRemovalDecisions.Add(new RemovedLicenseResult(false, StorageLocation.None, license));
+                    initialRemovalDecisions.Add(new RemovedLicenseResult(false, StorageLocation.Unknown, license));
                     licensesNotOnDevice.Add(license);
                 }
             }
@@ -330,8 +330,8 @@ namespace DaltaRen.Client.Device.Synchronization
             try
             {
                 this.PrintLicenses(licensesToMove, "Internal license movement initiated. These licenses are about to be moved:");
-                await this.ReTryLogicAsync(new List<ILicense>(licensesToMove), StorageLocation.None, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.RemoveLicensesFromDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyRemovedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RepeatLicenseRemovalAsync)).ConfigureAwait(false);
-                licenseStatusUpdater.UpdateRemovedOrNotOnDeviceLicenses(deviceOperationWrapper.DeviceLicensingInfo, deviceLicensesAdjustment.Storage == StorageLocation.Volatile ? StorageLocation.Nonvolatile : StorageLocation.Volatile, licensesToMove);
+                await this.ReTryLogicAsync(new List<ILicense>(licensesToMove), StorageLocation.Unknown, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.RemoveLicensesFromDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyRemovedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RepeatLicenseRemovalAsync)).ConfigureAwait(false);
+                licenseStatusUpdater.UpdateRemovedOrNotOnDeviceLicenses(deviceOperationWrapper.DeviceLicensingInfo, deviceLicensesAdjustment.Storage == StorageLocation.MemoryCard ? StorageLocation.Device : StorageLocation.MemoryCard, licensesToMove);
                 await this.ReTryLogicAsync(new List<ILicense>(licensesToMove), deviceLicensesAdjustment.Storage, deviceOperationWrapper, retrySettings, new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task>(UploadDownloadManager.WriteLicensesToDeviceAsync), new Func<ICollection<ILicense>, StorageLocation, IDeviceOperationWrapper, Task<SortedLicenses>>(this.VerifyAssignedLicensesAsync), new Func<SortedLicenses, StorageLocation, IDeviceOperationWrapper, Task>(this.RewriteLicensesAsync)).ConfigureAwait(false);
                 await this.licenseStatusUpdater.UpdateAssignedLicensesAsync(deviceOperationWrapper.DeviceLicensingInfo, deviceLicensesAdjustment.Storage, licensesToMove).ConfigureAwait(false);
             }

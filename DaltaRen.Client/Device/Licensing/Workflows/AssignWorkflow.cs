@@ -35,7 +35,7 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
 
         public IDemandLicenseAssignResult[] AssignLicenses(IEnumerable<ILicenseDemand> licenseDemands, IReadOnlyCollection<ILicense> licenses, AssignmentType assignmentType, AssignmentManagerTransaction transaction)
         {
-            List<ILicenseDemand> matchingDemands = (assignmentType == AssignmentType.AutomatedAssign) ? licenseDemands.Where(CanAssignLicense).ToList() : licenseDemands.ToList();
+            List<ILicenseDemand> matchingDemands = (assignmentType == AssignmentType.AutoAssign) ? licenseDemands.Where(CanAssignLicense).ToList() : licenseDemands.ToList();
 
             var results = new List<IDemandLicenseAssignResult>();
             results.AddRange(AssignManuallyToDemands(matchingDemands, licenses, assignmentType, transaction));
@@ -59,7 +59,7 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
 
             if (assignmentType != AssignmentType.UploadAssign && maximumAssignmentChecker.HasReachedMaximum(demand.DeviceLicenseDemandInfo))
             {
-                if (assignmentType == AssignmentType.AutomatedAssign)
+                if (assignmentType == AssignmentType.AutoAssign)
                 {
                     this.logger.Info("License can not be assigned, maximum reached");
                     return false;
@@ -68,7 +68,7 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
                 throw new ExceedMaximumCountException($"Maximum licenses are already fulfilled. Device id {demand.DeviceLicenseDemandInfo.DeviceId}");
             }
 
-            if (assignmentType == AssignmentType.AutomatedAssign || assignmentType == AssignmentType.ManualAssign)
+            if (assignmentType == AssignmentType.AutoAssign || assignmentType == AssignmentType.ManualAssign)
             {
                 this.logger.Debug("License exists in change unit");
                 TransferLicenseToAssignmentManager(demand, license, transaction);
@@ -172,7 +172,7 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
 
         private IDemandLicenseAssignResult AssignClassicalLicensesToDemand(ILicenseDemand demand, ICollection<ILicense> availableLicenses, AssignmentManagerTransaction transaction)
         {
-            if (demand.IsCovered() || !demand.IsExpectedClass(LicenseClass.Classical))
+            if (demand.IsCovered() || !demand.IsExpectedClass(LicenseClass.Explicit))
             {
                 this.logger.Debug("Demand is covered or not classical");
                 return new DemandLicenseAssignResult(demand, null);
@@ -198,7 +198,7 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
         private IEnumerable<IDemandLicenseAssignResult> AssignClassicalToDemands(IEnumerable<ILicenseDemand> demands, IEnumerable<ILicense> licenses, AssignmentType assignmentType, AssignmentManagerTransaction transaction)
         {
             var assignableLicenses = licenses.Where(l => !l.ArticleInfo.IsFlexible).ToList();
-            var assignableDemands = demands.Where(d => d.IsExpectedClass(LicenseClass.Classical)).ToList();
+            var assignableDemands = demands.Where(d => d.IsExpectedClass(LicenseClass.Explicit)).ToList();
 
             if (!assignableLicenses.Any() || !assignableDemands.Any())
             {
@@ -206,7 +206,7 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
             }
 
             this.logger.Debug("Assign classical licenses");
-            if (assignmentType != AssignmentType.AutomatedAssign)
+            if (assignmentType != AssignmentType.AutoAssign)
             {
                 return AssignLicensesToDemands(assignableDemands, assignableLicenses, assignmentType, transaction);
             }
@@ -320,7 +320,7 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
             }
 
             this.logger.Debug("Assign flexible licenses");
-            if (assignmentType != AssignmentType.AutomatedAssign)
+            if (assignmentType != AssignmentType.AutoAssign)
             {
                 return AssignLicensesToDemands(assignableDemands, assignableLicenses, assignmentType, transaction);
             }

@@ -4,8 +4,6 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
     {
         AutoAssign,
         ManualAssign,
-        UploadAssign,
-
-        AutomatedAssign = AutoAssign
+        UploadAssign
     }
 }

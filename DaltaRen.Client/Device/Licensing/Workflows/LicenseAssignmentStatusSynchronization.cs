@@ -180,7 +180,7 @@ namespace DaltaRen.Client.Device.Licensing.Workflows
             }
             licenseAssignment.ExpirationDate = license.ExpirationDate;
             licenseAssignment.LicenseStatus = licenseStatusToSet;
-            if (direction == StatusSynchronizationDirection.SetStatusLocal)
+            if (direction == StatusSynchronizationDirection.RepositoryToProject)
             {
                 return false;
             }

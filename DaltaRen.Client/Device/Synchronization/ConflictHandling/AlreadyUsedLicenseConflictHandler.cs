@@ -25,7 +25,7 @@ namespace DaltaRen.Client.Device.Synchronization.ConflictHandling
             _licenseFormatter = licenseFormatter;
             _internalLicenseList = new List<ILicense>();
         }
-        protected override LicenseAssignmentConflictType ConflictType => LicenseAssignmentConflictType.AlreadyUsed;
+        protected override LicenseAssignmentConflictType ConflictType => LicenseAssignmentConflictType.LicenseUsed;
 
         protected override IEnumerable<ILicense> GetNewAssignedLicensesConflict(DeviceSynchronizationProcessInfo deviceSynchronizationInfo)
         {

@@ -26,7 +26,7 @@ namespace DaltaRen.Client.Device.Synchronization.ConflictHandling
             _licenseFormatter = licenseFormatter;
         }
 
-        protected override LicenseAssignmentConflictType ConflictType => LicenseAssignmentConflictType.BlockedByDrm;
+        protected override LicenseAssignmentConflictType ConflictType => LicenseAssignmentConflictType.LicenseBlocked;
 
         protected override IEnumerable<ILicense> GetNewAssignedLicensesConflict(DeviceSynchronizationProcessInfo deviceSynchronizationInfo)
         {

@@ -131,7 +131,7 @@ namespace DaltaRen.Client.Device.Synchronization.ConflictHandling
                 }
                 else
                 {
-                    deviceSynchronizationProcessInfo.FailedReason = Contract.Device.Synchronization.DeviceSynchronizationFailedReason.LicenseAssignmentConflict;
+                    deviceSynchronizationProcessInfo.FailedReason = Contract.Device.Synchronization.DeviceSynchronizationFailedReason.UnresolvedConflict;
                 }
             }
         }

@@ -9,7 +9,7 @@ using DaltaRen.Shared.Infrastructure.License;
 
 namespace DaltaRen.Client.Device.Synchronization.ConflictHandling
 {
-    [DeviceSynchronizationConflictHandler((uint)LicenseAssignmentConflictType.LicenseToAssignIsNotEntered)]
+    [DeviceSynchronizationConflictHandler((uint)LicenseAssignmentConflictType.LicenseNotExist)]
     internal sealed class NotEnteredLicenseAssignmentConflictHandler : LicenseAssignmentConflictHandlerBase
     {
         private readonly ILicenseRepositoryExtended licenseRepositoryExtended;
@@ -29,7 +29,7 @@ namespace DaltaRen.Client.Device.Synchronization.ConflictHandling
             this.enteredLicenses = new List<ILicense>();
         }
 
-        protected override LicenseAssignmentConflictType ConflictType => LicenseAssignmentConflictType.LicenseToAssignIsNotEntered;
+        protected override LicenseAssignmentConflictType ConflictType => LicenseAssignmentConflictType.LicenseNotExist;
 
         protected override void BeforeHandleConflict(IList<DeviceSynchronizationProcessInfo> deviceSynchronizationProcesses)
         {
@@ -56,7 +56,7 @@ namespace DaltaRen.Client.Device.Synchronization.ConflictHandling
 
             if (notInList.Any())
             {
-                deviceSynchronization.FailedReason = Contract.Device.Synchronization.DeviceSynchronizationFailedReason.LicenseAssignmentConflict;
+                deviceSynchronization.FailedReason = Contract.Device.Synchronization.DeviceSynchronizationFailedReason.UnresolvedConflict;
             }
 
             return notInList;

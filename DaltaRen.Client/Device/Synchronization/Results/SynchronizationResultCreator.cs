@@ -21,13 +21,13 @@ internal class SynchronizationResultCreator : ISynchronizationResultCreator
                         processInfo.PhysicalDeviceLicensingInfo);
                 }
 
-                if (processInfo.FailedReason == DeviceSynchronizationFailedReason.CommunicationFailure)
+                if (processInfo.FailedReason == DeviceSynchronizationFailedReason.DeviceCommunicationException)
                 {
                     return new DeviceSynchronizationResult(processInfo.DeviceId,
                         null, processInfo.DeviceCommunicationException, processInfo.FailedReason);
                 }
 
-                if (processInfo.FailedReason == DeviceSynchronizationFailedReason.LicenseAssignmentOverflow)
+                if (processInfo.FailedReason == DeviceSynchronizationFailedReason.UnresolvedConflict)
                 {
                     IReadOnlyCollection<ILicenseAssignmentConflict> unresolvedConflicts =
                         processInfo.LicenseAssignmentConflicts.Cast<ILicenseAssignmentConflict>().ToList().AsReadOnly();
