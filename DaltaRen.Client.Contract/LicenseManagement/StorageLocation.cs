@@ -15,16 +15,6 @@ namespace DaltaRen.Client.Contract.LicenseManagement
         /// <summary>
         /// In a memory card.
         /// </summary>
-        MemoryCard = 2,
-
-        None = Unknown,
-        NONE = Unknown,
-        Default = Unknown,
-        DEVICE = Device,
-        MEMORY_CARD = MemoryCard,
-        Nonvolatile = Device,
-        Firmware = Device,
-        Volatile = MemoryCard,
-        Nand = MemoryCard
+        MemoryCard = 2
     }
 }

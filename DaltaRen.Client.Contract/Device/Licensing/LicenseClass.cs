@@ -14,9 +14,5 @@ namespace DaltaRen.Client.Contract.Device.Licensing
         /// Flexible license.
         /// </summary>
         Flexible = 1,
-
-        Classical = Explicit,
-        Standard = Explicit,
-        Price = Flexible
     }
 }

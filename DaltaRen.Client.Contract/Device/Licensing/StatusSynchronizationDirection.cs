@@ -14,7 +14,5 @@ namespace DaltaRen.Client.Contract.Device.Licensing
         /// Synchronize from the repository to the project.
         /// </summary>
         RepositoryToProject = 1,
-
-        SetStatusLocal = RepositoryToProject
     }
 }

@@ -49,15 +49,6 @@ namespace DaltaRen.Client.Contract.Device.Synchronization
         /// Any other reason. Check ExtendedFailedReason - will be an Int32.MaxValue
         /// </summary>
         ExtendedFailedReason = Int32.MaxValue,
-
-        OfflineDevice = DeviceCommunicationException,
-        CommunicationFailure = DeviceCommunicationException,
-        LicenseAssignmentConflict = UnresolvedConflict,
-        LicenseAssignmentOverflow = UnresolvedConflict,
-        NotTransferableLicense = LicenseNotTransferable,
-        ExceedMaximumLicenseAssignment = ExceedMaximumLicenseCount,
-        NotEnoughStorage = StorageNotAvailable,
-        LicenseFileIsInvalid = LicenseReadingError
     }
 
     /// <summary>

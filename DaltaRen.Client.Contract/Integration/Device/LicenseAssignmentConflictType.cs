@@ -4,10 +4,6 @@ namespace DaltaRen.Client.Contract.Integration.Device
     {
         LicenseUsed,
         LicenseBlocked,
-        LicenseNotExist,
-
-        AlreadyUsed = LicenseUsed,
-        BlockedByDrm = LicenseBlocked,
-        LicenseToAssignIsNotEntered = LicenseNotExist
+        LicenseNotExist
     }
 }
