@@ -12,9 +12,9 @@ namespace DaltaRen.Client.LicenseManagement
                 licenseStatus : LicenseStatus.NotValid;
         }
 
-        public static ClientContract.LicenseStatus ToClientLicenseStatus(this LicenseStatus clientContractLicenseStatus)
+        public static ClientContract.LicenseStatus ToClientLicenseStatus(this LicenseStatus serviceContractLicenseStatus)
         {
-            ClientContract.LicenseStatus licenseStatus = (ClientContract.LicenseStatus)clientContractLicenseStatus;
+            ClientContract.LicenseStatus licenseStatus = (ClientContract.LicenseStatus)serviceContractLicenseStatus;
             return System.Enum.IsDefined(typeof(ClientContract.LicenseStatus), licenseStatus) ? 
                 licenseStatus : ClientContract.LicenseStatus.NotValid;
         }

@@ -10,7 +10,7 @@ namespace DaltaRen.Client.LicenseManagement
     {
         public License FromLicenseContractModel(ILicense license)
         {
-            var persistenceLicense = new License
+            return new License
             {
                 LicenseKey = license.LicenseKey,
                 CustomerName = license.CustomerName,
@@ -22,7 +22,6 @@ namespace DaltaRen.Client.LicenseManagement
                 CanReset = license.CanReset,
                 ExpirationDate = license.ExpirationDate,
             };
-            return persistenceLicense;
         }
     }
 }

@@ -187,8 +187,8 @@ namespace DaltaRen.Client.LicenseManagement.ArticleManagement
 
         private DateTime GetLastLicenseArticleUpdateDateTime()
         {
-            var licenseArticles = ReadDrmLicenseArticlesFile();
-            return licenseArticles?.LastUpdateDateTime ?? DateTime.MinValue;
+            var drmLicenseArticle = ReadDrmLicenseArticlesFile();
+            return drmLicenseArticle?.LastUpdateDateTime ?? DateTime.MinValue;
         }
 
         private void SaveDrmLicenseArticlesFile(DrmLicenseArticle drmLicenseArticle)

@@ -215,9 +215,7 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
 
         protected virtual ILicenseService CreateLicenseServiceProxy()
         {
-            var client = _creator.CreateLicenseService();
-
-            return client;
+            return _creator.CreateLicenseService();
         }
 
         private string BuildExceptionMessage(Exception ex)

@@ -64,7 +64,6 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
                 do
                 {
                     handler = this.blackListSynchronized;
-                    EventHandler<BlackListSynchronizedEventArgs> handler2 = (EventHandler<BlackListSynchronizedEventArgs>)Delegate.Combine(handler, value);
                 }
                 while ((object)System.Threading.Interlocked.CompareExchange<EventHandler<BlackListSynchronizedEventArgs>>(ref this.blackListSynchronized, (EventHandler<BlackListSynchronizedEventArgs>)Delegate.Combine(handler, value), handler) != (object)handler);
 

@@ -11,7 +11,7 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
     internal class LicenseServiceCreator : ILicenseServiceCreator
     {
         private static bool _isDefaultServiceProxyUsed = true;
-        private static readonly IWcfClientConfiguration WcfClientConfigurationField = LicenseServiceConfigurationProvider.WcfClientConfiguration;
+        private static readonly IWcfClientConfiguration _wcfClientConfiguration = LicenseServiceConfigurationProvider.WcfClientConfiguration;
 
         public ILicenseService CreateLicenseService()
         {
@@ -23,25 +23,24 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
             LicenseServiceClient licenseServiceClient;
             try
             {
-                licenseServiceClient = _isDefaultServiceProxyUsed ? new LicenseServiceClient() : new LicenseServiceClient(WcfClientConfigurationField);
+                licenseServiceClient = _isDefaultServiceProxyUsed ? new LicenseServiceClient() : new LicenseServiceClient(_wcfClientConfiguration);
             }
             catch (InvalidOperationException)
             {
                 _isDefaultServiceProxyUsed = false;
 
-                if (WcfClientConfigurationField == null)
+                if (_wcfClientConfiguration == null)
                 {
                     throw new InvalidLicenseServiceConfigurationException();
                 }
-                licenseServiceClient = new LicenseServiceClient(WcfClientConfigurationField);
+                licenseServiceClient = new LicenseServiceClient(_wcfClientConfiguration);
             }
             return GetLicenseServiceProxy(licenseServiceClient);
         }
 
         private static ILicenseService GetLicenseServiceProxy(LicenseServiceClient licenseServiceClient)
         {
-            var dispatchProxy = ServiceDispatchProxy<LicenseServiceClient, ILicenseService>.Create(licenseServiceClient);
-            return dispatchProxy;
+            return ServiceDispatchProxy<LicenseServiceClient, ILicenseService>.Create(licenseServiceClient);
         }
     }
 }

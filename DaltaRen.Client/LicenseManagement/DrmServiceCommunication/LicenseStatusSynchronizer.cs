@@ -293,10 +293,10 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
                 if (licenseModel != null && IsValidLicenseResult(licenseStatusResult))
                 {
                     logger.DebugFormat("License {0} has status {1}", licenseFormatter.GetMaskedLicenseKey(licenseStatusResult.LicenseKey), licenseStatusResult.LicenseStatus);
-                    bool flag = updateLicenseStatusOfLicenseIfLicenseStatusResultExists(licenseModel, licenseStatusResult, onLicensesStatusSynchronized);
-                    flag |= SetLicenseMisusesIfLicenseMisusesExist(licenseModel, licenseStatusResult, onLicensesStatusSynchronized);
-                    flag |= SetExpirationDateOfLicenseIfExpirationDateExists(licenseModel, licenseStatusResult, onLicensesStatusSynchronized);
-                    logger.Debug(flag ? "Updated license" : "No changes for license");
+                    bool licenseUpdated = updateLicenseStatusOfLicenseIfLicenseStatusResultExists(licenseModel, licenseStatusResult, onLicensesStatusSynchronized);
+                    licenseUpdated |= SetLicenseMisusesIfLicenseMisusesExist(licenseModel, licenseStatusResult, onLicensesStatusSynchronized);
+                    licenseUpdated |= SetExpirationDateOfLicenseIfExpirationDateExists(licenseModel, licenseStatusResult, onLicensesStatusSynchronized);
+                    logger.Debug(licenseUpdated ? "Updated license" : "No changes for license");
                 }
             }
             return onLicensesStatusSynchronized;

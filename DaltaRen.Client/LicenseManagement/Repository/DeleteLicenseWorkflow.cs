@@ -83,7 +83,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository
 
         public Task<IReadOnlyCollection<DeleteLicenseResult>> DeleteLicensesAsync(
             IEnumerable<ILicense> targets,
-            bool refreshRepository,
+            bool addTrack,
             bool shouldInformDrmService,
             CancellationToken cancellationToken)
         {
@@ -105,7 +105,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository
                     var licenseInfo = licenseRepositoryAccessor.LoadFromRepository();
 
                     logger.Debug("Start processing deletion of local licenses");
-                    results.AddRange(RemoveFromLicenseInfo(licenseInfo, licensesToBeDeletedFromLocalType, refreshRepository));
+                    results.AddRange(RemoveFromLicenseInfo(licenseInfo, licensesToBeDeletedFromLocalType, addTrack));
                     logger.Debug("End processing deletion of local licenses");
 
                     logger.Debug("Begin process deletion of licenses from service");
@@ -137,7 +137,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository
             {
                 case 0:
                     return new DeleteLicenseResult(license);
-                case 40001:
+                case DrmServiceErrorCode.ClientTrackAccessDenied:
                     return new DeleteLicenseResult(license, new DeleteLicenseErrorDetail(license.LicenseKey, DeleteLicenseError.IntegratorIsNotAllowedToDeleteLicense));
                 case 3:
                     return new DeleteLicenseResult(license, new DeleteLicenseErrorDetail(license.LicenseKey, DeleteLicenseError.LicenseNotExistOnDrmService));
@@ -152,13 +152,11 @@ namespace DaltaRen.Client.LicenseManagement.Repository
 
         private List<DeleteLicenseResult> PreCheckAllLicenseStatus(IEnumerable<ILicense> targetList, out List<ILicense> invalidLicenseList)
         {
-            ILicense target;
             var results = new List<DeleteLicenseResult>();
             invalidLicenseList = new List<ILicense>();
 
-            foreach (var currentLicense in targetList)
+            foreach (var target in targetList)
             {
-                target = currentLicense;
                 var result = PreCheckLicenseStatus(target);
 
                 if (!result.IsDeletionSucceeded)
@@ -324,10 +322,10 @@ namespace DaltaRen.Client.LicenseManagement.Repository
             {
                 logger.WarnFormat("Error occurred when removing invalid license from repository. Exception: {0}", exception.Message);
 
-                var succeededResults = results.Where(r => !r.IsDeletionSucceeded);
-                var failedResults = results.Where(r => r.IsDeletionSucceeded).Select(r => new DeleteLicenseResult(r.License, new DeleteLicenseErrorDetail(r.License.LicenseKey, DeleteLicenseError.UnexpectedError)));
+                var alreadyFailedResults = results.Where(r => !r.IsDeletionSucceeded);
+                var notSavedResults = results.Where(r => r.IsDeletionSucceeded).Select(r => new DeleteLicenseResult(r.License, new DeleteLicenseErrorDetail(r.License.LicenseKey, DeleteLicenseError.UnexpectedError)));
 
-                return succeededResults.Concat(failedResults).ToList();
+                return alreadyFailedResults.Concat(notSavedResults).ToList();
             }
         }
 
@@ -392,7 +390,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository
                 ChangeDate = DateTime.UtcNow,
                 HardwareId = hardwareId,
                 NewStatus = Shared.Infrastructure.License.LicenseStatus.Deletion_Pending,
-                PreviousStatus = license.Status == LicenseStatus.Unknown ? (Shared.Infrastructure.License.LicenseStatus?)Shared.Infrastructure.License.LicenseStatus.Deletion_Pending : (Shared.Infrastructure.License.LicenseStatus?)license.Status
+                PreviousStatus = license.Status == LicenseStatus.Unknown ? Shared.Infrastructure.License.LicenseStatus.Deletion_Pending : (Shared.Infrastructure.License.LicenseStatus?)license.Status
             };
         }
 

@@ -29,8 +29,8 @@ namespace DaltaRen.Client.LicenseManagement.Repository
         /// <returns>A collection of <see cref="DeleteLicenseResult" /></returns>
         Task<IReadOnlyCollection<DeleteLicenseResult>> DeleteLicensesAsync(
             IEnumerable<ILicense> licenses,
-            bool forceDelete,
-            bool throwFail,
+            bool addTrack,
+            bool shouldInformDrmService,
             CancellationToken cancellationToken);
     }
 }

@@ -44,15 +44,15 @@ namespace DaltaRen.Client.LicenseManagement.Repository
 
         public void ApplyTransactionalLicenseStatus(LicenseModel model)
         {
-            var panTransactionalChange = this.changedLicenses.FirstOrDefault(transactionalLicense => transactionalLicense.IsTheSameLicense(model.LicenseKey));
+            var transactionalChange = this.changedLicenses.FirstOrDefault(transactionalLicense => transactionalLicense.IsTheSameLicense(model.LicenseKey));
 
-            if (panTransactionalChange == null)
+            if (transactionalChange == null)
             {
                 return;
             }
 
             this.logger.DebugFormat("Updating license with license key '{LicenseKey}' transaction", LicenseFormatter.GetMaskedLicenseKey(model.LicenseKey));
-            this.ApplyNewStatusFromModel(model, panTransactionalChange);
+            this.ApplyNewStatusFromModel(model, transactionalChange);
         }
 
         public void Dispose()
@@ -168,20 +168,20 @@ namespace DaltaRen.Client.LicenseManagement.Repository
             return true;
         }
 
-        private void ApplyNewStatusFromModel(ILicense a_License, ILicense model)
+        private void ApplyNewStatusFromModel(ILicense license, ILicense model)
         {
-            this.logger.DebugFormat("Updating license, canReset: initial {InitialCanReset}, new {NewCanReset}", a_License.CanReset, model.CanReset);
-            a_License.CanReset = model.CanReset;
-            this.logger.DebugFormat("Updating license, status: initial {InitialStatus}, new {NewStatus}", a_License.Status, model.Status);
-            a_License.Status = model.Status;
-            this.logger.DebugFormat("Updating license, hw id: initial {InitialHardwareId}, new {NewHardwareId}", a_License.HardwareId, model.HardwareId);
-            a_License.HardwareId = model.HardwareId;
-            this.logger.DebugFormat("Updating license, mac: initial {InitialMac}, new {NewMac}", a_License.MacAddress, model.MacAddress);
-            a_License.MacAddress = model.MacAddress;
-            this.logger.DebugFormat("Updating license, device id: initial {InitialDeviceId}, new {NewDeviceId}", a_License.DeviceId, model.DeviceId);
-            a_License.DeviceId = model.DeviceId;
-            this.logger.DebugFormat("Updating license, expiration date: initial {InitialExpirationDate}, new {NewExpirationDate}", a_License.ExpirationDate, model.ExpirationDate);
-            a_License.ExpirationDate = model.ExpirationDate;
+            this.logger.DebugFormat("Updating license, canReset: initial {InitialCanReset}, new {NewCanReset}", license.CanReset, model.CanReset);
+            license.CanReset = model.CanReset;
+            this.logger.DebugFormat("Updating license, status: initial {InitialStatus}, new {NewStatus}", license.Status, model.Status);
+            license.Status = model.Status;
+            this.logger.DebugFormat("Updating license, hw id: initial {InitialHardwareId}, new {NewHardwareId}", license.HardwareId, model.HardwareId);
+            license.HardwareId = model.HardwareId;
+            this.logger.DebugFormat("Updating license, mac: initial {InitialMac}, new {NewMac}", license.MacAddress, model.MacAddress);
+            license.MacAddress = model.MacAddress;
+            this.logger.DebugFormat("Updating license, device id: initial {InitialDeviceId}, new {NewDeviceId}", license.DeviceId, model.DeviceId);
+            license.DeviceId = model.DeviceId;
+            this.logger.DebugFormat("Updating license, expiration date: initial {InitialExpirationDate}, new {NewExpirationDate}", license.ExpirationDate, model.ExpirationDate);
+            license.ExpirationDate = model.ExpirationDate;
         }
 
         #endregion

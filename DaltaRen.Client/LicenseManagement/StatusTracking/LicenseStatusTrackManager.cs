@@ -331,9 +331,8 @@ namespace DaltaRen.Client.LicenseManagement.StatusTracking
 		private List<StatusTransition> GetDeserializedTrackInfos(IEnumerable<string> serializedLicenseStatusTransitions)
 		{
 			var deserializedLicenseStatusTransitions = new List<DaltaRen.Shared.Infrastructure.ServiceContract.LicenseStatusTransition>();
-			foreach (var item in serializedLicenseStatusTransitions)
+			foreach (var transition in serializedLicenseStatusTransitions)
 			{
-				var transition = item;
 				try
 				{
 					var deserializedItem = JsonConvert.DeserializeObject<DaltaRen.Shared.Infrastructure.ServiceContract.LicenseStatusTransition>(transition);
@@ -464,7 +463,7 @@ namespace DaltaRen.Client.LicenseManagement.StatusTracking
 				case 1:
 				case 3:
 				case 4:
-				case 40001:
+				case DrmServiceErrorCode.ClientTrackAccessDenied:
 					// sync not done
 					return CreateTrackSynchronizationResult(false, serviceResponse.ResultCode);
 				default:

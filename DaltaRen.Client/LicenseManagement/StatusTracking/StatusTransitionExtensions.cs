@@ -7,7 +7,7 @@ namespace DaltaRen.Client.LicenseManagement.StatusTracking
     {
         public static StatusTransition ToStatusTransition(this LicenseStatusTransition licenseStatusTransition)
         {
-            var statusTransition = new StatusTransition
+            return new StatusTransition
             {
                 LicenseKey = licenseStatusTransition.LicenseKey,
                 ChangeDate = licenseStatusTransition.ChangeDate,
@@ -17,24 +17,20 @@ namespace DaltaRen.Client.LicenseManagement.StatusTracking
                 Version = licenseStatusTransition.Version,
                 CustomerName = licenseStatusTransition.CustomerName
             };
-
-            return statusTransition;
         }
 
-        public static LicenseStatusTransition ToLicenseStatusTransition(this StatusTransition licenseStatusTransition)
+        public static LicenseStatusTransition ToLicenseStatusTransition(this StatusTransition statusTransition)
         {
-            var statusTransition = new LicenseStatusTransition
+            return new LicenseStatusTransition
             {
-                LicenseKey = licenseStatusTransition.LicenseKey,
-                ChangeDate = licenseStatusTransition.ChangeDate,
-                HardwareId = licenseStatusTransition.HardwareId,
-                NewStatus = licenseStatusTransition.NewStatus.ToServiceContractLicenseStatus(),
-                PreviousStatus = licenseStatusTransition.PreviousStatus?.ToServiceContractLicenseStatus(),
-                Version = licenseStatusTransition.Version,
-                CustomerName = licenseStatusTransition.CustomerName
+                LicenseKey = statusTransition.LicenseKey,
+                ChangeDate = statusTransition.ChangeDate,
+                HardwareId = statusTransition.HardwareId,
+                NewStatus = statusTransition.NewStatus.ToServiceContractLicenseStatus(),
+                PreviousStatus = statusTransition.PreviousStatus?.ToServiceContractLicenseStatus(),
+                Version = statusTransition.Version,
+                CustomerName = statusTransition.CustomerName
             };
-
-            return statusTransition;
         }
     }
 }

@@ -5,7 +5,7 @@ namespace DaltaRen.Client.LicenseManagement.Engineering.Licensing
 {
     internal interface IProductLicensingHandlerFactory
     {
-        Task<IProductLicensingHandler> CreateProductLicensingHandlerInstanceAsync(string engineeringProductName);
+        Task<IProductLicensingHandler> CreateProductLicensingHandlerInstanceAsync(string shortArticleNumber);
 
         Task<IProductLicensingHandler> CreateAddonLicensingHandlerInstanceAsync(
             IAddonLicenseRequirement addonLicenseRequirement);
