@@ -86,7 +86,7 @@ namespace DaltaRen.Client.LicenseManagement
             return new LicenseModel(result.LicenseKey)
             {
                 CustomerName = result.CustomerName ?? string.Empty,
-                RegistrationType = result.IsAnonymous ? ClientContract.LicenseRegistrationType.Anonymous : ClientContract.LicenseRegistrationType.Registered,
+                RegistrationType = result.IsAnonymous ? ClientContract.LicenseRegistrationType.Anonymous : ClientContract.LicenseRegistrationType.Personal,
                 ArticleNumber = articleNumber,
                 ArticleInfo = m_ArticleManager.FindLicenseArticle(articleNumber),
                 LicenseType = MapLicenseType(articleNumber),

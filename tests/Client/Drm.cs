@@ -94,7 +94,7 @@ namespace Security.Tests.Client
                 ArticleNumber = articleNumber,
                 ArticleInfo = Get<ILicenseArticleManager>().FindLicenseArticle(articleNumber),
                 LicenseType = articleNumber.Substring(3, 2) == "02" ? LicenseType.Runtime : LicenseType.Other,
-                RegistrationType = LicenseRegistrationType.Registered,
+                RegistrationType = LicenseRegistrationType.Personal,
                 Status = status,
                 HardwareId = string.Empty,
                 MacAddress = string.Empty

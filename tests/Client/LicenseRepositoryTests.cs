@@ -58,7 +58,7 @@ namespace Security.Tests.Client
                 Assert.Equal(new[] { true, false }, repository.CanDelete(new[] { transferable, nonTransferable }).Select(check => check.IsAllowed));
                 var refused = await Assert.ThrowsAsync<DeleteLicenseException>(() => repository.DeleteLicensesAsync(new[] { Key, OtherKey }));
 
-                Assert.Equal(DeleteLicenseError.LicenseIsNotTransferable, refused.DeleteLicenseErrorDetails.Single().Error);
+                Assert.Equal(DeleteLicenseError.NotTransferable, refused.DeleteLicenseErrorDetails.Single().Error);
                 Assert.Same(nonTransferable, repository.GetAllLicenses().Single());
                 Assert.Equal(OtherKey, drm.Get<ILicenseRepositoryAccessor>().LoadFromRepository().Licenses.Single().LicenseKey);
             }

@@ -112,16 +112,16 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
             // Determine what type of license information was synchronized
             var synchronizedLicenseInfo = new List<LicenseInformation>
             {
-                LicenseInformation.Blacklist, LicenseInformation.LicenseStatus, LicenseInformation.LicenseStatusTrack,
+                LicenseInformation.LicenseBlacklist, LicenseInformation.LicenseStatus, LicenseInformation.LicenseStatusTrack,
             };
             if (articleHasChanges)
             {
-                synchronizedLicenseInfo.Add(LicenseInformation.Articles);
+                synchronizedLicenseInfo.Add(LicenseInformation.LicenseArticle);
             }
 
             if (statusHasChanges)
             {
-                synchronizedLicenseInfo.Add(LicenseInformation.StatusDescriptions);
+                synchronizedLicenseInfo.Add(LicenseInformation.LicenseStatusDescription);
             }
 
             // Communicate possible updates of license information
@@ -139,7 +139,7 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
         private void StatusDescriptionOnUpdated(object sender, EventArgs e)
         {
             EventHelper.RaiseEvent(this, LicenseInformationSynchronized,
-                new LicenseInformationSynchronizedEventArgs(LicenseInformation.StatusDescriptions)
+                new LicenseInformationSynchronizedEventArgs(LicenseInformation.LicenseStatusDescription)
             );
         }
 
@@ -151,7 +151,7 @@ namespace DaltaRen.Client.LicenseManagement.DrmServiceCommunication
         private void LicenseArticleRepositoryOnUpdated(object sender, EventArgs e)
         {
             EventHelper.RaiseEvent(this, LicenseInformationSynchronized,
-                new LicenseInformationSynchronizedEventArgs(LicenseInformation.Articles)
+                new LicenseInformationSynchronizedEventArgs(LicenseInformation.LicenseArticle)
             );
         }
 

@@ -123,12 +123,12 @@ namespace DaltaRen.Client.LicenseManagement.Repository
 
         private static IList<ILicense> FilterLocalLicenses(List<ILicense> licenses)
         {
-            return licenses.Where(target => target.RegistrationType == LicenseRegistrationType.Offline).ToList();
+            return licenses.Where(target => target.RegistrationType == LicenseRegistrationType.Personal).ToList();
         }
 
         private static IList<ILicense> FilterDrmServiceLicenses(IEnumerable<ILicense> licenses)
         {
-            return licenses.Where(target => target.RegistrationType == LicenseRegistrationType.Online).ToList();
+            return licenses.Where(target => target.RegistrationType == LicenseRegistrationType.Anonymous).ToList();
         }
 
         private static DeleteLicenseResult ConstructDeleteLicenseResult(ILicense license, int resultCode)
@@ -140,13 +140,13 @@ namespace DaltaRen.Client.LicenseManagement.Repository
                 case DrmServiceErrorCode.ClientTrackAccessDenied:
                     return new DeleteLicenseResult(license, new DeleteLicenseErrorDetail(license.LicenseKey, DeleteLicenseError.IntegratorIsNotAllowedToDeleteLicense));
                 case 3:
-                    return new DeleteLicenseResult(license, new DeleteLicenseErrorDetail(license.LicenseKey, DeleteLicenseError.LicenseNotExistOnDrmService));
+                    return new DeleteLicenseResult(license, new DeleteLicenseErrorDetail(license.LicenseKey, DeleteLicenseError.NotExist));
                 case 1:
-                    return new DeleteLicenseResult(license, new DeleteLicenseErrorDetail(license.LicenseKey, DeleteLicenseError.LicenseCannotBeSuspended));
+                    return new DeleteLicenseResult(license, new DeleteLicenseErrorDetail(license.LicenseKey, DeleteLicenseError.CannotDeactivate));
                 case 2:
-                    return new DeleteLicenseResult(license, new DeleteLicenseErrorDetail(license.LicenseKey, DeleteLicenseError.UnexpectedErrorOnDrmService));
+                    return new DeleteLicenseResult(license, new DeleteLicenseErrorDetail(license.LicenseKey, DeleteLicenseError.ServiceException));
                 default:
-                    return new DeleteLicenseResult(license, new DeleteLicenseErrorDetail(license.LicenseKey, DeleteLicenseError.UnexpectedErrorOnDrmService));
+                    return new DeleteLicenseResult(license, new DeleteLicenseErrorDetail(license.LicenseKey, DeleteLicenseError.ServiceException));
             }
         }
 
@@ -184,7 +184,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository
             EventHelper.RaiseEvent(this, BeforeDelete, earg);
             if (!earg.CanDelete)
             {
-                return new DeleteLicenseResult(target, new DeleteLicenseErrorDetail(target.LicenseKey, DeleteLicenseError.BeforeDeleteEventNotSucceeded));
+                return new DeleteLicenseResult(target, new DeleteLicenseErrorDetail(target.LicenseKey, DeleteLicenseError.CancelledByClient));
             }
 
             return new DeleteLicenseResult(target);
@@ -194,7 +194,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository
         {
             if (!licenseHelper.IsEvaluationExtensionLicense(target.ArticleNumber) && target.ArticleInfo.Transferable == false)
             {
-                deleteLicenseResult = new DeleteLicenseResult(target, new DeleteLicenseErrorDetail(target.LicenseKey, DeleteLicenseError.LicenseIsNotTransferable));
+                deleteLicenseResult = new DeleteLicenseResult(target, new DeleteLicenseErrorDetail(target.LicenseKey, DeleteLicenseError.NotTransferable));
                 return false;
             }
 
@@ -204,7 +204,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository
                     target.Status == LicenseStatus.Invalid ||
                     target.Status == LicenseStatus.UsageRightsExpired)
                 {
-                    deleteLicenseResult = new DeleteLicenseResult(target, new DeleteLicenseErrorDetail(target.LicenseKey, DeleteLicenseError.InvalidLicenseStatus));
+                    deleteLicenseResult = new DeleteLicenseResult(target, new DeleteLicenseErrorDetail(target.LicenseKey, DeleteLicenseError.InUse));
                     return false;
                 }
             }
@@ -224,14 +224,14 @@ namespace DaltaRen.Client.LicenseManagement.Repository
 
             if (shouldInformDrmService)
             {
-                var isPackageWithinWindow = environment.CanContactOnlineService || environment.RequestOnlineOperationAgreement(OnlineOperation.SynchronizeLicenseStatus);
+                var isPackageWithinWindow = environment.CanContactOnlineService || environment.RequestOnlineOperationAgreement(OnlineOperation.DeleteAnonymousLicense);
 
                 if (!isPackageWithinWindow)
                 {
                     logger.Debug("Package isn't within Intranet or Internet range");
                     return licensesToBeDeletedFromDrmService
                            .Select(l => new DeleteLicenseResult(l, new DeleteLicenseErrorDetail(l.LicenseKey,
-                               DeleteLicenseError.MightIntegratePackageButDoesntHaveInternetOrIntranetConnection)))
+                               DeleteLicenseError.NoInternet)))
                            .ToList();
                 }
             }
@@ -323,7 +323,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository
                 logger.WarnFormat("Error occurred when removing invalid license from repository. Exception: {0}", exception.Message);
 
                 var alreadyFailedResults = results.Where(r => !r.IsDeletionSucceeded);
-                var notSavedResults = results.Where(r => r.IsDeletionSucceeded).Select(r => new DeleteLicenseResult(r.License, new DeleteLicenseErrorDetail(r.License.LicenseKey, DeleteLicenseError.UnexpectedError)));
+                var notSavedResults = results.Where(r => r.IsDeletionSucceeded).Select(r => new DeleteLicenseResult(r.License, new DeleteLicenseErrorDetail(r.License.LicenseKey, DeleteLicenseError.Unknown)));
 
                 return alreadyFailedResults.Concat(notSavedResults).ToList();
             }
@@ -367,7 +367,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository
 
             if (licenseModel == null)
             {
-                return new DeleteLicenseResult(targetLicense, new DeleteLicenseErrorDetail(targetLicense.LicenseKey, DeleteLicenseError.LicenseNotExistOnRepository));
+                return new DeleteLicenseResult(targetLicense, new DeleteLicenseErrorDetail(targetLicense.LicenseKey, DeleteLicenseError.NotExist));
             }
 
             targetInfo.Licenses.Remove(licenseModel);

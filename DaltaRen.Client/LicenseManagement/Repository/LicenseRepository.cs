@@ -304,7 +304,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository
             var keys = licenseKeys.ToList();
             var licenses = GetAllLicenseModels().Where(license => keys.Any(license.IsTheSameLicense)).ToList<ILicense>();
             var errors = keys.Where(key => !licenses.Any(license => license.IsTheSameLicense(key)))
-                .Select(key => (IDeleteLicenseErrorDetail)new DeleteLicenseErrorDetail(key, DeleteLicenseError.LicenseNotExistOnRepository))
+                .Select(key => (IDeleteLicenseErrorDetail)new DeleteLicenseErrorDetail(key, DeleteLicenseError.NotExist))
                 .ToList();
 
             if (licenses.Any())

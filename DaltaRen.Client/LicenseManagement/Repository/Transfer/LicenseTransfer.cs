@@ -70,7 +70,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                 this.ValidateExportRequest(maskedLicenseKeyArray, outputStream);
                 if (!this._drmEnvironment.CanContactOnlineService)
                 {
-                    var canExecuteOperations = this._drmEnvironment.RequestOnlineOperationAgreement(OnlineOperation.ExecuteLicenseRequest);
+                    var canExecuteOperations = this._drmEnvironment.RequestOnlineOperationAgreement(OnlineOperation.LicenseTransfer);
                     if (!canExecuteOperations)
                     {
                         this._logger.Warn("ExportLicensesAsync() online operation is not requested or denied by user.");
@@ -121,7 +121,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
 
                 if (!this._drmEnvironment.CanContactOnlineService)
                 {
-                    var canExecuteOperations = this._drmEnvironment.RequestOnlineOperationAgreement(OnlineOperation.ExecuteLicenseRequest);
+                    var canExecuteOperations = this._drmEnvironment.RequestOnlineOperationAgreement(OnlineOperation.LicenseTransfer);
                     if (!canExecuteOperations)
                     {
                         this._logger.Debug("ImportLicensesAsync() online operation is not requested or denied by user.");
