@@ -20,9 +20,7 @@ namespace DaltaRen.Client.Contract.Integration
         /// </summary>
         LicenseTransfer,
 
-        CheckLicense = VerifyAnonymousLicense,
-        SynchronizeLicenseStatus = DeleteAnonymousLicense,
-        ExecuteLicenseRequest = LicenseTransfer
+        CheckLicense = VerifyAnonymousLicense
     }
 
 }

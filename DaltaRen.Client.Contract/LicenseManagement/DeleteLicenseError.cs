@@ -47,15 +47,6 @@ namespace DaltaRen.Client.Contract.LicenseManagement
         /// </summary>
         RepositoryFileIOError = 30000,
 
-        IntegratorIsNotAllowedToDeleteLicense = 40001,
-        LicenseNotExistOnDrmService = NotExist,
-        LicenseNotExistOnRepository = NotExist,
-        LicenseIsNotTransferable = NotTransferable,
-        BeforeDeleteEventNotSucceeded = CancelledByClient,
-        LicenseCannotBeSuspended = CannotDeactivate,
-        MightIntegratePackageButDoesntHaveInternetOrIntranetConnection = NoInternet,
-        UnexpectedErrorOnDrmService = ServiceException,
-        UnexpectedError = Unknown,
-        InvalidLicenseStatus = InUse
+        IntegratorIsNotAllowedToDeleteLicense = 40001
     }
 }

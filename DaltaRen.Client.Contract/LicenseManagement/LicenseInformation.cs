@@ -31,9 +31,5 @@ namespace DaltaRen.Client.Contract.LicenseManagement
         /// Übertragen der Lizenzstatus Beschreibung - LicenseStatusDescription
         /// </summary>
         LicenseStatusDescription,
-
-        Blacklist = LicenseBlacklist,
-        Articles = LicenseArticle,
-        StatusDescriptions = LicenseStatusDescription
     }
 }

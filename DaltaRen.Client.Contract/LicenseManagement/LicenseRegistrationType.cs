@@ -4,10 +4,6 @@ namespace DaltaRen.Client.Contract.LicenseManagement
     {
         Personal = 0,
         Anonymous = 1,
-
-        Registered = Personal,
-        Offline = Personal,
-        Online = Anonymous,
         Asset = 2
     }
 }
