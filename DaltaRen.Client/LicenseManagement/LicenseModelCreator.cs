@@ -108,10 +108,10 @@ namespace DaltaRen.Client.LicenseManagement
 
             if (m_LicenseHelper.IsRuntimeEvaluationExtensionLicense(articleNumber))
             {
-                return ClientContract.LicenseType.RtRenewal;
+                return ClientContract.LicenseType.RuntimeEvaluationExtension;
             }
 
-            return ClientContract.LicenseType.None;
+            return ClientContract.LicenseType.Other;
         }
     }
 }

@@ -116,7 +116,7 @@ namespace Security.Tests.Client
 
                 var result = await drm.Client.LicenseManagementServices.LicenseTransfer.ExportLicensesAsync(new[] { Key, OtherKey, "PPPPP-11111-22222-33333-44444-55555-66666-77777" }, new MemoryStream());
 
-                Assert.Equal(new[] { ExportLicenseError.FailedNotTransferable, ExportLicenseError.FailedLimitedVersion, ExportLicenseError.FailedRuntimeLicense }, result.Results.Select(detail => detail.Error).ToArray());
+                Assert.Equal(new[] { ExportLicenseError.NonTransferableLicense, ExportLicenseError.InUseTimeLimitedLicense, ExportLicenseError.InUseRuntimeLicense }, result.Results.Select(detail => detail.Error).ToArray());
             }
         }
 
@@ -135,7 +135,7 @@ namespace Security.Tests.Client
                 Assert.Empty(drm.Client.LicenseManagementServices.LicenseRepository.GetAllLicenses());
 
                 var imported = await transfer.ImportLicensesAsync(new MemoryStream(file.ToArray()));
-                Assert.Equal(ImportLicenseError.InvalidFormat, imported.Results.Single().Error);
+                Assert.Equal(ImportLicenseError.UnrecognizedLicense, imported.Results.Single().Error);
             }
         }
 

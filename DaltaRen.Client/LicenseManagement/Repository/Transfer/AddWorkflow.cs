@@ -142,7 +142,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
             catch (LockFileException)
             {
                 this.logger.Warn("Add licenses failed, because of a locked license repositories. Return unprocessed license details.");
-               return TransferResultHelper.CreateImportErrorDetails(licensesToAdd, ImportLicenseError.RepositoryLocked);
+               return TransferResultHelper.CreateImportErrorDetails(licensesToAdd, ImportLicenseError.ObtainFileLockFailed);
             }
         }
 
@@ -171,7 +171,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
             licensesToAddModel.RemoveAll(a => licensesWithTrackError.Contains(a.LicenseKey));
 
             return licensesWithTrackError
-                        .Select(a => TransferResultHelper.CreateImportErrorDetail(a, ImportLicenseError.TrackSynchronizationFailed))
+                        .Select(a => TransferResultHelper.CreateImportErrorDetail(a, ImportLicenseError.SynchronizeStatusFailed))
                         .ToList();
         }
 
@@ -258,7 +258,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                     unprocessedLicensesDetails.Add(
                         TransferResultHelper.CreateImportErrorDetail(
                             licenseMetadata.LicenseKey,
-                            ImportLicenseError.InvalidFormat));
+                            ImportLicenseError.UnrecognizedLicense));
                 }
             }
         }

@@ -74,7 +74,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                     if (!canExecuteOperations)
                     {
                         this._logger.Warn("ExportLicensesAsync() online operation is not requested or denied by user.");
-                        return TransferResultHelper.CreateExportErrorResult(maskedLicenseKeyArray, ExportLicenseError.FailedDrmServiceCommunication);
+                        return TransferResultHelper.CreateExportErrorResult(maskedLicenseKeyArray, ExportLicenseError.ContactOnlineServiceNotAllowed);
                     }
                 }
                 try
@@ -88,7 +88,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                 catch (LockFileException)
                 {
                     this._logger.Warn("An exception indicates the lock file could not be locked in ExportLicensesAsync().");
-                    return TransferResultHelper.CreateExportErrorResult(maskedLicenseKeyArray, ExportLicenseError.FailedObtainLockFile);
+                    return TransferResultHelper.CreateExportErrorResult(maskedLicenseKeyArray, ExportLicenseError.ObtainFileLockFailed);
                 }
                 catch (Exception exception)
                 {
@@ -125,7 +125,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                     if (!canExecuteOperations)
                     {
                         this._logger.Debug("ImportLicensesAsync() online operation is not requested or denied by user.");
-                        return TransferResultHelper.CreateImportErrorResult(licenses, ImportLicenseError.FailedDrmServiceCommunication);
+                        return TransferResultHelper.CreateImportErrorResult(licenses, ImportLicenseError.ContactOnlineServiceNotAllowed);
                     }
                 }
 
@@ -139,7 +139,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                 catch (LockFileException)
                 {
                     this._logger.Warn("An exception indicates the lock file could not be locked in ImportLicensesAsync().");
-                    return TransferResultHelper.CreateImportErrorResult(licenses, ImportLicenseError.FailedObtainLockFile);
+                    return TransferResultHelper.CreateImportErrorResult(licenses, ImportLicenseError.ObtainFileLockFailed);
                 }
                 catch (Exception exception)
                 {
@@ -195,7 +195,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                 if (response.ResultCode != 0)
                 {
                     this._logger.Debug("License status were not synced successfully with drm service in license transfer.");
-                    return TransferResultHelper.CreateImportErrorDetails(licenses, ImportLicenseError.FailedLicenseStatusSynchronization).ToList();
+                    return TransferResultHelper.CreateImportErrorDetails(licenses, ImportLicenseError.SynchronizeStatusFailed).ToList();
                 }
 
                 this.ValidateImportingLicenses(licenses, response.Results, out var importingLicenses, out var importErrorDetails);
@@ -216,8 +216,8 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
         private static IEnumerable<LicenseTransferResultDetail<ImportLicenseError>> CreateTrackSynchronizationErrorDetails(IEnumerable<License> licenses, TrackSynchronizationResult trackSynchronizationResult)
         {
             return trackSynchronizationResult.ErrorCode == 5
-                ? TransferResultHelper.CreateImportErrorDetails(licenses, ImportLicenseError.FailedDrmServiceCommunication)
-                : TransferResultHelper.CreateImportErrorDetails(licenses, ImportLicenseError.FailedLicenseStatusSynchronization);
+                ? TransferResultHelper.CreateImportErrorDetails(licenses, ImportLicenseError.ContactOnlineServiceNotAllowed)
+                : TransferResultHelper.CreateImportErrorDetails(licenses, ImportLicenseError.SynchronizeStatusFailed);
         }
 
         private void ValidateExportRequest(string[] maskedLicenseKeys, System.IO.Stream outputStream)
@@ -251,14 +251,14 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                 if (license == null)
                 {
                     this._logger.Warn($"License for {maskedLicenseKeyString} not found. Skip");
-                    exportErrorDetails.Add(TransferResultHelper.CreateExportErrorDetail(maskedLicenseKey, ExportLicenseError.FailedNotFound));
+                    exportErrorDetails.Add(TransferResultHelper.CreateExportErrorDetail(maskedLicenseKey, ExportLicenseError.LicenseNotFound));
                     continue;
                 }
 
                 if (!license.ArticleInfo.Transferable)
                 {
                     this._logger.Warn($"{maskedLicenseKeyString} does not support license transfer. Skip");
-                    exportErrorDetails.Add(TransferResultHelper.CreateExportErrorDetail(maskedLicenseKey, ExportLicenseError.FailedNotTransferable));
+                    exportErrorDetails.Add(TransferResultHelper.CreateExportErrorDetail(maskedLicenseKey, ExportLicenseError.NonTransferableLicense));
                     continue;
                 }
 
@@ -271,14 +271,14 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                 if (this._licenseHelper.IsTimeLimitedLicense(license.ArticleNumber))
                 {
                     this._logger.Warn($"{maskedLicenseKeyString} is time limited license. Skip");
-                    exportErrorDetails.Add(TransferResultHelper.CreateExportErrorDetail(maskedLicenseKey, ExportLicenseError.FailedLimitedVersion));
+                    exportErrorDetails.Add(TransferResultHelper.CreateExportErrorDetail(maskedLicenseKey, ExportLicenseError.InUseTimeLimitedLicense));
                     continue;
                 }
 
                 if (this._licenseHelper.IsRuntimeLicense(license.ArticleNumber))
                 {
                     this._logger.Warn($"{maskedLicenseKeyString} is Runtime license. Skip");
-                    exportErrorDetails.Add(TransferResultHelper.CreateExportErrorDetail(maskedLicenseKey, ExportLicenseError.FailedRuntimeLicense));
+                    exportErrorDetails.Add(TransferResultHelper.CreateExportErrorDetail(maskedLicenseKey, ExportLicenseError.InUseRuntimeLicense));
                     continue;
                 }
                 exportingLicenses.Add(license);
@@ -317,7 +317,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                 if (exists != null)
                 {
                     this._logger.Warn($"{maskedLicenseKeyString} license already exists. Skip");
-                    importErrorDetails.Add(TransferResultHelper.CreateImportErrorDetail(license.LicenseKey, ImportLicenseError.AlreadyExists));
+                    importErrorDetails.Add(TransferResultHelper.CreateImportErrorDetail(license.LicenseKey, ImportLicenseError.AlreadyEnteredLicense));
                     continue;
                 }
 
@@ -326,7 +326,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                 if ((licenseStatus == null) || (licenseStatus.ResultCode == 30001))
                 {
                     this._logger.Warn($"{maskedLicenseKeyString} failed to get license status. Skip");
-                    importErrorDetails.Add(TransferResultHelper.CreateImportErrorDetail(license.LicenseKey, ImportLicenseError.FailedGetLicenseStatus));
+                    importErrorDetails.Add(TransferResultHelper.CreateImportErrorDetail(license.LicenseKey, ImportLicenseError.SynchronizeStatusFailed));
                     continue;
                 }
 
@@ -335,7 +335,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                 {
                     this._logger.Warn(
                         $"{maskedLicenseKeyString} must not be in {licenseStatus.LicenseStatus} status. Skip");
-                    importErrorDetails.Add(TransferResultHelper.CreateImportErrorDetail(license.LicenseKey, ImportLicenseError.UnTransferableLicense));
+                    importErrorDetails.Add(TransferResultHelper.CreateImportErrorDetail(license.LicenseKey, ImportLicenseError.UsedLicense));
                     continue;
                 }
 

@@ -71,7 +71,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
             catch (LockFileException)
             {
                 _logger.Warn("Could not acquire lock for license file.");
-                return TransferResultHelper.CreateExportErrorDetails(licensesToDelete, ExportLicenseError.LicenseFileLocked);
+                return TransferResultHelper.CreateExportErrorDetails(licensesToDelete, ExportLicenseError.ObtainFileLockFailed);
             }
             finally
             {
@@ -90,7 +90,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
                     return TransferResultHelper.CreateExportErrorDetails(licensesToDelete, ExportLicenseError.AccessDenied);
             }
 
-            return TransferResultHelper.CreateExportErrorDetails(licensesToDelete, ExportLicenseError.ServiceOffline);
+            return TransferResultHelper.CreateExportErrorDetails(licensesToDelete, ExportLicenseError.ContactOnlineServiceNotAllowed);
         }
 
         private async Task<List<LicenseTransferResultDetail<ExportLicenseError>>> SynchronizeTrackOnServiceAsync(List<ILicense> licensesToDelete)
@@ -105,7 +105,7 @@ namespace DaltaRen.Client.LicenseManagement.Repository.Transfer
             licensesToDelete.RemoveAll(license => failedLicenseKeys.Contains(license.LicenseKey));
 
             return failedLicenseKeys
-                .Select(key => TransferResultHelper.CreateExportErrorDetail(key, ExportLicenseError.ServiceOffline))
+                .Select(key => TransferResultHelper.CreateExportErrorDetail(key, ExportLicenseError.ContactOnlineServiceNotAllowed))
                 .ToList();
         }
 
