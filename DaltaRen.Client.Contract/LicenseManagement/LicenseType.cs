@@ -5,9 +5,6 @@ namespace DaltaRen.Client.Contract.LicenseManagement
         Other = 0,
         Runtime = 1,
         RuntimeEvaluationExtension = 2,
-
-        None = Other,
-        RtRenewal = RuntimeEvaluationExtension,
         Trial = 3
     }
 }

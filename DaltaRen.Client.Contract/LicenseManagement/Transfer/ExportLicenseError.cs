@@ -11,14 +11,6 @@ namespace DaltaRen.Client.Contract.LicenseManagement.Transfer
         InUseRuntimeLicense,
         SynchronizeStatusFailed,
 
-        AccessDenied = 8,
-        LicenseFileLocked = ObtainFileLockFailed,
-        FailedObtainLockFile = ObtainFileLockFailed,
-        ServiceOffline = ContactOnlineServiceNotAllowed,
-        FailedDrmServiceCommunication = ContactOnlineServiceNotAllowed,
-        FailedNotFound = LicenseNotFound,
-        FailedNotTransferable = NonTransferableLicense,
-        FailedLimitedVersion = InUseTimeLimitedLicense,
-        FailedRuntimeLicense = InUseRuntimeLicense
+        AccessDenied = 8
     }
 }

@@ -8,16 +8,6 @@ namespace DaltaRen.Client.Contract.LicenseManagement.Transfer
         AlreadyEnteredLicense,
         UnrecognizedLicense,
         UsedLicense,
-        SynchronizeStatusFailed,
-
-        RepositoryLocked = ObtainFileLockFailed,
-        FailedObtainLockFile = ObtainFileLockFailed,
-        FailedDrmServiceCommunication = ContactOnlineServiceNotAllowed,
-        AlreadyExists = AlreadyEnteredLicense,
-        InvalidFormat = UnrecognizedLicense,
-        TrackSynchronizationFailed = SynchronizeStatusFailed,
-        FailedLicenseStatusSynchronization = SynchronizeStatusFailed,
-        FailedGetLicenseStatus = SynchronizeStatusFailed,
-        UnTransferableLicense = UsedLicense
+        SynchronizeStatusFailed
     }
 }
